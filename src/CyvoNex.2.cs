@@ -1,0 +1,439 @@
+using Com.HP.App.HPToolkit.HPStreams;
+using HPHTTPProxy;
+using HPHTTPProxy.EWS;
+using HPHTTPProxy.FileSystem;
+using HPHTTPProxy.WPP;
+using HPServiceCommunicator;
+using LEDMObjects;
+using Microsoft.Win32.SafeHandles;
+using System;
+using System.Diagnostics;
+using System.ServiceProcess;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization.Formatters.Soap;
+using System.Threading;
+using System.Configuration.Install;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Http;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using Microsoft.Win32;
+using System.Xml.Serialization;
+using System.Xml;
+
+namespace CyvoNex
+{
+    #region Usb Interrupt Event handler classes
+
+    /// <summary>
+    /// This class will be the polling function started up from the service.
+    /// Every time it wakes up from polling on the USB device, it will
+    /// attempt to fire a notification/call-back event for the LEDM device object.
+    /// If no device object is attached, no notification/call-back is made.
+    /// </summary>
+    internal class InterruptEventPoller : MarshalByRefObject
+    {
+        /// <summary>
+        /// A delegate to be fired to a client connected LEDM device when interrupt happens.
+        /// </summary>
+        public delegate void LEDMUSBEventDel();
+
+        /// <summary>
+        /// An instance of the UsbEventDel delegate
+        /// </summary>
+        private LEDMUSBEventDel myLedmUsbEventDelEvent;
+
+        /// <summary>
+        /// The event that can be subscribed to by a LEDM object.
+        /// </summary>
+        public event LEDMUSBEventDel LEDMUSBEventDelEvent
+        {
+            // must be thread safe here because the device object may not exist yet after a service restart
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                myLedmUsbEventDelEvent += value;
+            }
+
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                myLedmUsbEventDelEvent -= value;
+            }
+        }
+
+        /// <summary>
+        /// Use this constant for specifying an infinite wait time.
+        /// </summary>
+        private const UInt32 INFINITE = 0xFFFFFFFF;
+
+        /// <summary>
+        /// Use this value for specifying that the WaitForSingleObject() returned when the event was signaled.
+        /// </summary>
+        private const UInt32 WAIT_OBJECT_0 = 0x00000000;
+
+        /// <summary>
+        /// Port name to use for USB connections (i.e. "USB001").
+        /// </summary>
+        string _portName;
+
+        /// <summary>
+        /// Default Constructor
+        /// </summary>
+        public InterruptEventPoller(string portName)
+        {
+            _portName = portName;
+        }
+
+
+        /// <summary>
+        /// Expose a Win32 API for creating a synchronization object called an event.
+        /// This function creates a named or unnamed event object.
+        /// </summary>
+        [DllImport("kernel32.dll")]
+        public static extern IntPtr CreateEvent(
+            IntPtr lpEventAttributes,	// A pointer to a SECURITY_ATTRIBUTES structure that determines whether the returned 
+            // handle can be inherited by child processes. If lpEventAttributes is NULL, the 
+            // handle cannot be inherited.
+            bool bManualReset,			// If this parameter is TRUE, the function creates a manual-reset event object, which requires 
+            //  the use of the ResetEvent() function to set the event state to nonsignaled.
+            //
+            // If this parameter is FALSE, the function creates an auto-reset event object, and 
+            // system automatically resets the event state to nonsignaled after a single waiting 
+            // thread has been released.
+            bool bInitialState,			// If this parameter is TRUE, the initial state of the event object is signaled; otherwise, it is nonsignaled.
+            string lpName				// A pointer to a null-terminated string specifying the name of the event object. The name is limited to MAX_PATH
+            // characters, and can contain any character except the backslash (\) path-separator character.
+            // Name comparison is case sensitive. If lpName matches the name of an existing named mutex object,
+            // this function requests EVENT_ALL_ACCESS access right to the existing event object, and the bManual
+            // Reset and bInitial State parameters are ignored because they have already been set by the creating process.
+            // If the lpEventAttributes parameter is not NULL, it determines whether the handle can be inherited, 
+            // but its security-descriptor member is ignored.
+            // If lpName is NULL, the event object is created without a name.
+            );
+
+        /// <summary>
+        /// Expose a Win32 API for waiting on synchronization objects like the event object.
+        /// </summary>
+        [DllImport("kernel32", SetLastError = true, ExactSpelling = true)]
+        internal static extern UInt32 WaitForSingleObject(
+            IntPtr handle,			// HANDLE hObject, HANDLE hEvent
+            UInt32 milliseconds		// DWORD dwMilliseconds
+            );
+
+        /// <summary>
+        /// Poll on the HP USB device for a USB interrupt event.  If one
+        /// occurs, then call all out to an LEDM device if one is attached.
+        /// </summary>
+        public void PollForInterruptEvent()
+        {
+            // create an interrupt event object
+            // now we can wait on the object from different processes
+            IntPtr hEvent = (IntPtr.Zero);
+            hEvent = CreateEvent(
+                IntPtr.Zero,			// lpEventAttributes
+                false,					// bManualReset -- TRUE = manual, FALSE = auto
+                false,					// bInitialState -- TRUE = signaled, FALSE = nonsignaled
+                "InterruptEvent");      // lpszEventName
+
+            // check for null object
+            if (hEvent == IntPtr.Zero)
+            {
+                HPDebug.DebugOutput.WriteLine("Error in InterruptEventPoller(): Could not create the interrupt event.", DebugConstant);
+                return;
+            }
+
+            HPDebug.DebugOutput.WriteLine("polling for interrupt event...", DebugConstant);
+
+            // Start polling for USB interrupt signal...
+            UInt32 res = INFINITE;
+
+            // We'll use the HP driver calls for this same method still, because we need to support
+            // the interrupt device driver for releases 1, 2, and 3.  Note: that in FutureDesign R3 and
+            // R2 does not support 2 interrupts well at all.
+            while (true)
+            {
+                // Open the device
+                if (Com.HP.App.HPToolkit.HPStreams.USBCompStreamsInterface.OpenBulk(_portName))
+                {
+                    // Make the driver call on this blocking thread...and wait for interrupt to occur.
+                    Com.HP.App.HPToolkit.HPStreams.USBCompStreamsInterface.WaitForInterruptEvent(hEvent);
+
+                    // We can close the bulk after we return since the hEvent is read down in the
+                    Com.HP.App.HPToolkit.HPStreams.USBCompStreamsInterface.CloseBulk();
+
+                    // See if we get the interrupt event signal...
+                    //
+                    // wait forever, to stop blocking use CancelIo or CloseHandle.
+                    // yep, this should still be working even when the users unplugs us...we should break out
+                    // with an error
+                    res = WaitForSingleObject(hEvent, INFINITE);
+
+                    // interrupt has occurred
+                    if (res == WAIT_OBJECT_0)
+                    {
+                        HPDebug.DebugOutput.WriteLine("** Great! An interrupt has occurred! **", DebugConstant);
+                        // fire a call-back to any attached HP Device (i.e. LEDM).
+                        FireLEDMEventToHPDevice(null);
+                    }
+                    else
+                    {
+                        HPDebug.DebugOutput.WriteLine("Error! WaitForSingleObject() returned an unexpected result!", DebugConstant);
+                    }
+                }
+                else
+                {
+                    HPDebug.DebugOutput.WriteLine("Unable to open HPFXBULK device", DebugConstant);
+                }
+
+                Thread.Sleep(1000);
+            }
+        }
+
+        /// <summary>
+        /// This function will be called everytime an Usb interrupt event has been signaled.
+        /// </summary>
+        public void FireLEDMEventToHPDevice(object stateinfo)
+        {
+            // If we have any attached clients, fire event...
+            if (myLedmUsbEventDelEvent != null && myLedmUsbEventDelEvent.GetInvocationList().Length > 0)
+            {
+                // Fire the event...
+                myLedmUsbEventDelEvent();
+            }
+        }
+
+        /// <summary>
+        /// Override the client-sponsored lease time of the .NET Framework remoted object.
+        /// </summary>
+        /// <returns>Infinite lease time.</returns>
+        public override object InitializeLifetimeService()
+        {
+            // null tells .NET that this object should have infinite lease and never
+            // be garbage collected
+            return null;
+        }
+
+		/// <summary>
+		/// Debug level of this class.
+		/// </summary>
+		public const int DebugConstant = 1;
+	}
+    #endregion
+}
+
+namespace CyvoNex
+{
+    #region class EnumerationTree
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.42")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace="", IsNullable=false)]
+    public class EnumerationTree {
+        
+        private EnumerationTreeDevice[] deviceField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute("Device", Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public EnumerationTreeDevice[] Device {
+            get {
+                return this.deviceField;
+            }
+            set {
+                this.deviceField = value;
+            }
+        }
+    }
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.42")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    public class EnumerationTreeDevice {
+        
+        private EnumerationTreeDeviceIPv4Addresses iPv4AddressesField;
+        
+        private string attributesField;
+        
+        private EnumerationTreeDeviceIPv6Addresses iPv6AddressesField;
+        
+        private string mACAddressField;
+        
+        private string driverNameField;
+        
+        private string hostNameField;
+        
+        private string iPAddressField;
+        
+        private string portNameField;
+        
+        private string portNumField;
+        
+        private string printerNameField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public EnumerationTreeDeviceIPv4Addresses IPv4Addresses {
+            get {
+                return this.iPv4AddressesField;
+            }
+            set {
+                this.iPv4AddressesField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string Attributes {
+            get {
+                return this.attributesField;
+            }
+            set {
+                this.attributesField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public EnumerationTreeDeviceIPv6Addresses IPv6Addresses {
+            get {
+                return this.iPv6AddressesField;
+            }
+            set {
+                this.iPv6AddressesField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string MACAddress {
+            get {
+                return this.mACAddressField;
+            }
+            set {
+                this.mACAddressField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string DriverName {
+            get {
+                return this.driverNameField;
+            }
+            set {
+                this.driverNameField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string HostName {
+            get {
+                return this.hostNameField;
+            }
+            set {
+                this.hostNameField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string IPAddress {
+            get {
+                return this.iPAddressField;
+            }
+            set {
+                this.iPAddressField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string PortName {
+            get {
+                return this.portNameField;
+            }
+            set {
+                this.portNameField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string PortNum {
+            get {
+                return this.portNumField;
+            }
+            set {
+                this.portNumField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string PrinterName {
+            get {
+                return this.printerNameField;
+            }
+            set {
+                this.printerNameField = value;
+            }
+        }
+    }
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.42")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    public class EnumerationTreeDeviceIPv4Addresses {
+        
+        private string[] iPv4AddressField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute("IPv4Address", Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string[] IPv4Address {
+            get {
+                return this.iPv4AddressField;
+            }
+            set {
+                this.iPv4AddressField = value;
+            }
+        }
+    }
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.42")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    public class EnumerationTreeDeviceIPv6Addresses {
+        
+        private string[] iPv6AddressField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute("IPv6Address", Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        public string[] IPv6Address {
+            get {
+                return this.iPv6AddressField;
+            }
+            set {
+                this.iPv6AddressField = value;
+            }
+        }
+    }
+
+    #endregion // class EnumerationTree
+} // namespace CyvoNex
