@@ -4,7 +4,6 @@ using Microsoft.Win32.SafeHandles;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using Com.HP.App.HPToolkit.HPStreams;
-using HPHTTPProxy;
 using System.Collections;
 using System.Text;
 using System.Threading;
@@ -14,9 +13,6 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Http;
 using HPServiceCommunicator;
-using HPHTTPProxy.FileSystem;
-using HPHTTPProxy.WPP;
-using HPHTTPProxy.EWS;
 
 using System.Configuration.Install;
 using System.ServiceProcess;

@@ -1,10 +1,5 @@
 using Com.HP.App.HPToolkit.HPStreams;
-using HPHTTPProxy;
-using HPHTTPProxy.EWS;
-using HPHTTPProxy.FileSystem;
-using HPHTTPProxy.WPP;
 using HPServiceCommunicator;
-using LEDMObjects;
 using Microsoft.Win32.SafeHandles;
 using System;
 using System.Diagnostics;

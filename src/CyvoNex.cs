@@ -1460,7 +1460,7 @@ namespace CyvoNex
 
                 // register the communication channel on the service process (the selection of the exmple applies
                 // to the service process that is presenting a singleton object, that is the InitializationMessage
-                System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(ipcChannel, true);
+                System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(ipcChannel, (ipcChannel as object) is ISecurableChannel);
 
                 DebugOutput.WriteLine("Service: ActivateChannel - Channel was registered successfully", 3);
 

@@ -16,7 +16,7 @@ namespace CyvoNex
         Type DynXmlType;
 		string XmlFileName;
         EnumerationTree _enumTree;
-        ServiceCommunicationObjects.PRINTER_INFORMATION_TRANSPORT_STRUCT[] _serviceEnum;
+        PRINTER_INFO[] _serviceEnum;
         
         /// <summary>
         /// If the file does not exist, nothing is loaded and ServiceEnumeration stays null. A
@@ -42,7 +42,7 @@ namespace CyvoNex
         /// Holds null when the file was missing. Otherwise it has one entry per Device element, in
         /// file order.
         /// </summary>
-        public ServiceCommunicationObjects.PRINTER_INFORMATION_TRANSPORT_STRUCT[] ServiceEnumeration
+        public PRINTER_INFO[] ServiceEnumeration
         {
             get
             {
@@ -59,12 +59,12 @@ namespace CyvoNex
             //Toplevel element... Device
 
             int deviceCount = _enumTree.Device.Length;
-            _serviceEnum = new ServiceCommunicationObjects.PRINTER_INFORMATION_TRANSPORT_STRUCT[deviceCount];
+            _serviceEnum = new PRINTER_INFO[deviceCount];
             int eI = 0;
 
             foreach (EnumerationTreeDevice d in _enumTree.Device)
             {
-                ServiceCommunicationObjects.PRINTER_INFORMATION_TRANSPORT_STRUCT ts = new ServiceCommunicationObjects.PRINTER_INFORMATION_TRANSPORT_STRUCT();
+                PRINTER_INFO ts = new PRINTER_INFO();
                 if (d.IPv4Addresses != null)
                 {
                     ts.AddressList = d.IPv4Addresses.IPv4Address;

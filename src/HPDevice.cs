@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Text;
-using ServiceCommunicationObjects;
+using CyvoNex.ServiceCommunicationObjects;
 using HPDebug;
 using Com.HP.App.HPHTTPTransport;
 using Com.HP.App.HPToolkit.HPProxy;

@@ -7,7 +7,6 @@ namespace CyvoNex
     using HPDebug;
     using HPServiceCommunicator;
     using System.Threading;
-    using HPHTTPProxy;
     using System.IO;
     using System.Collections;
     using System.Collections.Generic;

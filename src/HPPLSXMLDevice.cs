@@ -18,7 +18,7 @@ namespace CyvoNex
 	{
 		#region Constructor
 
-		public HPPLSXMLDevice(ServiceCommunicationObjects.PRINTER_INFORMATION_TRANSPORT_STRUCT EnumData, string IPAddressOfHost, string emulate)
+		public HPPLSXMLDevice(PRINTER_INFO EnumData, string IPAddressOfHost, string emulate)
 			:base(EnumData, IPAddressOfHost, emulate)
 		{
 			DebugOutput.WriteLine("HPPLSXMLDevice: Constructor - Entering.", 3);
@@ -97,7 +97,7 @@ namespace CyvoNex
             // set to null below.
             DeviceResponse response = this.GetRequest(new DeviceRequest("/hp/device/product_information.xml"));
 
-            if (response != null && response.ResponseCode != ResponseCodes.NoResponseFromDevice && response.ResponseBuffer != null && response.ResponseBuffer.Length > 0)
+            if (response != null && response.ResponseCode != DeviceResponse.ResponseCodeEnum.DeviceError && response.ResponseBuffer != null && response.ResponseBuffer.Length > 0)
             {
                 try
                 {
@@ -186,7 +186,7 @@ namespace CyvoNex
 
             DeviceResponse response = this.GetRequest(new DeviceRequest("/hp/device/product_information.xml"));
 
-            if (response != null && response.ResponseCode != ResponseCodes.NoResponseFromDevice && response.ResponseBuffer != null && response.ResponseBuffer.Length > 0)
+            if (response != null && response.ResponseCode != DeviceResponse.ResponseCodeEnum.DeviceError && response.ResponseBuffer != null && response.ResponseBuffer.Length > 0)
             {
                 try
                 {
@@ -281,7 +281,7 @@ namespace CyvoNex
         public override bool USBPing()
         {
             DeviceResponse response = this.GetRequest(new DeviceRequest("/hp/device/product_information.xml"));
-            if (response != null && response.ResponseCode != ResponseCodes.NoResponseFromDevice && response.ResponseBuffer != null && response.ResponseBuffer.Length > 0)
+            if (response != null && response.ResponseCode != DeviceResponse.ResponseCodeEnum.DeviceError && response.ResponseBuffer != null && response.ResponseBuffer.Length > 0)
             {
                 return true;
             }
@@ -303,7 +303,7 @@ namespace CyvoNex
             
             bool fireEvent = false;
 
-            if (response != null && response.ResponseCode != ResponseCodes.NoResponseFromDevice && response.ResponseBuffer != null && response.ResponseBuffer.Length > 0)
+            if (response != null && response.ResponseCode != DeviceResponse.ResponseCodeEnum.DeviceError && response.ResponseBuffer != null && response.ResponseBuffer.Length > 0)
             {
                 try
                 {
