@@ -1,0 +1,227 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Remoting;
+using System.ServiceProcess;
+using System.Threading;
+using System.Xml;
+using CyvoNex;
+using CyvoNex.ServiceCommunicationObjects;
+using HPServiceCommunicator;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CyvoNex.Tests
+{
+    /// <summary>
+    /// Starts the real service (OnStart, as mono-service does) from a temporary root folder that
+    /// holds the shipped Preferences.xml with a channel of its own, an Enum.xml and the shipped
+    /// Products, and plays one client over the service's IPC channel.
+    /// </summary>
+    public class ServiceHarness : IDisposable
+    {
+        public static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
+        private static int _count;
+
+        public readonly string Root;
+        public readonly string AppName;
+        public readonly string ChannelUri;
+        public readonly string ObjectUri;
+        public CyvoNex Service;
+        public InitializationMessage Im;
+        public readonly ClientCallBackClass Callback = new ClientCallBackClass();
+        public readonly string ClientGuid = Guid.NewGuid().ToString();
+        public string CallbackUrl;
+        public readonly List<string> Callbacks = new List<string>();
+        public readonly List<EventingPacket> Kicks = new List<EventingPacket>();
+
+        public ServiceHarness(string enumXml = null)
+        {
+            int n = Interlocked.Increment(ref _count);
+            Root = Path.Combine(Path.GetTempPath(), "cyvonex-test-root-" + Guid.NewGuid().ToString("N"));
+            AppName = "CyvoNexTest" + Guid.NewGuid().ToString("N");
+            ChannelUri = "cyvonextest" + Guid.NewGuid().ToString("N");
+            ObjectUri = "Main" + n + ".URI";
+            Directory.CreateDirectory(Path.Combine(Root, "Defaults"));
+            CopyFolder(Path.Combine(BaseDir, "Products"), Path.Combine(Root, "Products"));
+            File.WriteAllText(Path.Combine(Root, "Defaults", "Enum.xml"), enumXml ?? File.ReadAllText(Path.Combine(BaseDir, "Defaults", "Enum.xml")));
+
+            XmlDocument preferences = new XmlDocument();
+            preferences.Load(Path.Combine(BaseDir, "Preferences.xml"));
+            SetPreference(preferences, "AppName", AppName);
+            SetPreference(preferences, "ChannelName", "CyvoNexTest" + n);
+            SetPreference(preferences, "ChannelURI", ChannelUri);
+            SetPreference(preferences, "ObjectURI", ObjectUri);
+            preferences.Save(Path.Combine(Root, "Preferences.xml"));
+
+            Callback.ConfirmWithClientEvent += delegate { Record("ConfirmWithClient"); };
+            Callback.ConnectionChangeEventKickEvent += delegate (string guid, ServiceCommunicator.ConnectionState state) { Record("ConnectionChange " + guid + " " + state); };
+            Callback.EventKickEvent += delegate (EventingPacket packet) { lock (Callbacks) { Kicks.Add(packet); } Record("EventKick " + packet.DeviceGuid); };
+            Callback.NotifyClientEnumerationAddEvent += delegate { Record("EnumerationAdd"); };
+            Callback.NotifyClientEnumerationRemoveEvent += delegate (string[] removed) { Record("EnumerationRemove " + String.Join(",", removed)); };
+            Callback.NotifyClientServiceExitingEvent += delegate { Record("ServiceExiting"); };
+        }
+
+        /// <summary>
+        /// OnStart with the exe path and "true" (debug to Root\DebugOutput.log), then waits for the channel.
+        /// </summary>
+        public ServiceHarness Start()
+        {
+            Service = new CyvoNex();
+            typeof(ServiceBase).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(Service, new object[] { new string[] { Path.Combine(Root, "CyvoNex.exe"), "true" } });
+            Assert.True(WaitFor(() => Service.IsPipeActivated), "the channel did not open");
+            Im = (InitializationMessage)Activator.GetObject(typeof(InitializationMessage), "ipc://" + ChannelUri + "/" + ObjectUri);
+            return this;
+        }
+
+        /// <summary>
+        /// Starts, registers the client, and waits until the enumeration holds count devices.
+        /// </summary>
+        public ServiceHarness StartAndRegister(int count = 3)
+        {
+            Start();
+            Register();
+            Assert.True(WaitFor(() => Devices.Count == count), "devices enumerated: " + Devices.Count);
+            return this;
+        }
+
+        public void Register()
+        {
+            string uri = "client" + ClientGuid + ".rem";
+            RemotingServices.Marshal(Callback, uri);
+            CallbackUrl = "ipc://" + ChannelUri + "/" + uri;
+            Im.Register(ClientGuid, CallbackUrl);
+        }
+
+        public void Stop()
+        {
+            typeof(ServiceBase).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Service, null);
+        }
+
+        public object Invoke(string method, params object[] args)
+        {
+            return typeof(CyvoNex).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Service, args);
+        }
+
+        public Hashtable Devices
+        {
+            get { return (Hashtable)typeof(CyvoNex).GetField("SyncdDevices", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Service); }
+        }
+
+        public IHPDevice Device(string portName)
+        {
+            foreach (IHPDevice device in Devices.Values)
+            {
+                if (device.PortName == portName)
+                {
+                    return device;
+                }
+            }
+            return null;
+        }
+
+        public IHPDevice ConnectedDevice(string portName)
+        {
+            IHPDevice device = null;
+            Assert.True(WaitFor(() => (device = Device(portName)) != null && device.IsDeviceConnected), portName + " was not discovered");
+            return device;
+        }
+
+        public DeviceResponse Get(string deviceGuid, string uri, out bool success)
+        {
+            DeviceResponse response = null;
+            success = false;
+            Im.HttpGetRequest(deviceGuid, new DeviceRequest(uri), ref response, ref success);
+            return response;
+        }
+
+        public string Log
+        {
+            get
+            {
+                using (FileStream log = new FileStream(Path.Combine(Root, "DebugOutput.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    return new StreamReader(log).ReadToEnd();
+                }
+            }
+        }
+
+        public bool HasCallback(string line)
+        {
+            lock (Callbacks)
+            {
+                return Callbacks.Contains(line);
+            }
+        }
+
+        public bool WaitForCallback(string line, int milliseconds = 10000)
+        {
+            return WaitFor(() => HasCallback(line), milliseconds);
+        }
+
+        public static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                {
+                    return false;
+                }
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+
+        public void Dispose()
+        {
+            if (Service != null && Service.IsPipeActivated)
+            {
+                try
+                {
+                    Im.Unregister(ClientGuid, CallbackUrl);
+                }
+                catch (Exception)
+                {
+                }
+                Stop();
+            }
+            RemotingServices.Disconnect(Callback);
+            Thread.Sleep(200);
+            Directory.Delete(Root, true);
+            string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MellaDor", AppName);
+            if (Directory.Exists(settings))
+            {
+                Directory.Delete(settings, true);
+            }
+        }
+
+        private void Record(string line)
+        {
+            lock (Callbacks)
+            {
+                Callbacks.Add(line);
+            }
+        }
+
+        private static void SetPreference(XmlDocument preferences, string key, string value)
+        {
+            XmlElement element = preferences.DocumentElement[key] ?? (XmlElement)preferences.DocumentElement.AppendChild(preferences.CreateElement(key));
+            element.InnerText = value;
+        }
+
+        public static void CopyFolder(string from, string to)
+        {
+            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(to, file.Substring(from.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+        }
+    }
+}
