@@ -38,6 +38,8 @@ namespace CyvoNex.Tests
         public readonly List<string> Callbacks = new List<string>();
         public readonly List<EventingPacket> Kicks = new List<EventingPacket>();
 
+        private XmlDocument _preferences;
+
         public ServiceHarness(string enumXml = null)
         {
             int n = Interlocked.Increment(ref _count);
@@ -56,6 +58,7 @@ namespace CyvoNex.Tests
             SetPreference(preferences, "ChannelURI", ChannelUri);
             SetPreference(preferences, "ObjectURI", ObjectUri);
             preferences.Save(Path.Combine(Root, "Preferences.xml"));
+            _preferences = preferences;
 
             Callback.ConfirmWithClientEvent += delegate { Record("ConfirmWithClient"); };
             Callback.ConnectionChangeEventKickEvent += delegate (string guid, ServiceCommunicator.ConnectionState state) { Record("ConnectionChange " + guid + " " + state); };
@@ -87,6 +90,12 @@ namespace CyvoNex.Tests
             Register();
             Assert.True(WaitFor(() => Devices.Count == count), "devices enumerated: " + Devices.Count);
             return this;
+        }
+
+        public void Preferences(string key, string value)
+        {
+            SetPreference(_preferences, key, value);
+            _preferences.Save(Path.Combine(Root, "Preferences.xml"));
         }
 
         public void Register()
@@ -190,14 +199,43 @@ namespace CyvoNex.Tests
                 }
                 Stop();
             }
+            if (Service != null)
+            {
+                // The UDP listener is process-wide: a later service must not share it with these devices.
+                foreach (IHPDevice device in Devices.Values)
+                {
+                    UdpListener.Instance().UnregisterUdpListener(device);
+                }
+            }
             RemotingServices.Disconnect(Callback);
             Thread.Sleep(200);
-            Directory.Delete(Root, true);
+            if (Environment.GetEnvironmentVariable("KEEP_TEST_ROOT") == null) Directory.Delete(Root, true);
             string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MellaDor", AppName);
             if (Directory.Exists(settings))
             {
                 Directory.Delete(settings, true);
             }
+        }
+
+        public const string Ledm = "<Device><IPv4Addresses><IPv4Address>127.0.0.2</IPv4Address></IPv4Addresses><MACAddress>00:1B:78:00:00:02</MACAddress><DriverName>Contoso LaserJet 1000</DriverName><PortName>IP_127.0.0.2</PortName><PrinterName>LEDM</PrinterName></Device>";
+        public const string Plsxml = "<Device><IPv4Addresses><IPv4Address>127.0.0.3</IPv4Address></IPv4Addresses><DriverName>Contoso LaserJet 2000</DriverName><PortName>IP_127.0.0.3</PortName><PrinterName>PLSXML</PrinterName></Device>";
+        public const string Usb = "<Device><DriverName>Contoso LaserJet 3000</DriverName><PortName>USB001</PortName><PrinterName>USB</PrinterName></Device>";
+
+        public static string EnumTree(params string[] devices)
+        {
+            return "<EnumerationTree>" + String.Join("", devices) + "</EnumerationTree>";
+        }
+
+        public void WriteEnum(params string[] devices)
+        {
+            File.WriteAllText(Path.Combine(Root, "Defaults", "Enum.xml"), EnumTree(devices));
+        }
+
+        public static void WriteModel(string productsFolder, string name, string inherits, string driver)
+        {
+            Directory.CreateDirectory(Path.Combine(productsFolder, name));
+            File.WriteAllText(Path.Combine(productsFolder, name, "DriverList.xml"),
+                "<DriverList><Model name=\"" + name + "\" inherits=\"" + inherits + "\"><Driver>" + driver + "</Driver></Model></DriverList>");
         }
 
         private void Record(string line)

@@ -1,0 +1,269 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using Com.HP.App.HPToolkit.HPProxy;
+using CyvoNex;
+using CyvoNex.ServiceCommunicationObjects;
+using HPServiceCommunicator;
+using StandInPrinter;
+using Xunit;
+
+namespace CyvoNex.Tests
+{
+    /// <summary>
+    /// The rules that the jobs rest on: aging stamps, page parsing, connection types, rediscovery
+    /// and the HTTP exchange with a device.
+    /// </summary>
+    public class RuleTests
+    {
+        private static ServiceHarness WithPreferences()
+        {
+            ServiceHarness harness = new ServiceHarness();
+            new HPTools.Preferences(harness.Root, true);
+            return harness;
+        }
+
+        private static PRINTER_INFO Printer(string portName, string address)
+        {
+            PRINTER_INFO info = new PRINTER_INFO();
+            info.szPortName = portName;
+            info.szPrinterName = portName;
+            info.AddressList = (address == null) ? null : new string[] { address };
+            return info;
+        }
+
+        private static bool IsAgingStampNew(HPLEDMDevice device, params string[] stamps)
+        {
+            List<EventingPacket.SubPacket> events = new List<EventingPacket.SubPacket>();
+            foreach (string stamp in stamps)
+            {
+                events.Add(new EventingPacket.SubPacket(ServiceCommunicator.EventTypes.JobJobEvent, stamp, "/Jobs/JobList/1", "Job"));
+            }
+            return (bool)typeof(HPLEDMDevice).GetMethod("IsAgingStampNew", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(device, new object[] { new EventingPacket(device.DeviceGUID, events) });
+        }
+
+        [Fact]
+        public void AgingStampIsNewOnlyPastTheStoredOneAndAnOlderEpochResetsIt()
+        {
+            using (WithPreferences())
+            {
+                HPLEDMDevice device = new HPLEDMDevice(Printer("IP_127.0.0.9", "127.0.0.9"), "127.0.0.1", null, new Hashtable());
+                Assert.True(IsAgingStampNew(device, "3-5"));
+                Assert.False(IsAgingStampNew(device, "3-5"));
+                Assert.False(IsAgingStampNew(device, "3-4"));
+                Assert.True(IsAgingStampNew(device, "3-4", "3-6"));
+                Assert.Equal("3-6", AppUtilities.GetPersistedValue("IP_127.0.0.9", "AgingStamp"));
+                Assert.True(IsAgingStampNew(device, "4-1"));
+                Assert.True(IsAgingStampNew(device, "2-9"));
+                Assert.Equal("2-9", AppUtilities.GetPersistedValue("IP_127.0.0.9", "AgingStamp"));
+            }
+        }
+
+        [Fact]
+        public void LedmDeviceReadsProductPageAndEveryAddressInOrder()
+        {
+            Printer printer = ServiceJobTests.StartPrinter("127.0.0.2", 8080, "ledm");
+            try
+            {
+                using (WithPreferences())
+                {
+                    string page = File.ReadAllText(Path.Combine(ServiceHarness.BaseDir, "pages", "ledm", "DevMgmt", "IOConfigDyn.xml"));
+                    int end = page.IndexOf("</dd2:IPVersionConfig>");
+                    printer.SetPage("/DevMgmt/IOConfigDyn.xml", Encoding.UTF8.GetBytes(page.Insert(end, "<dd2:IPConfig><dd:IPAddress>127.0.0.12</dd:IPAddress></dd2:IPConfig>")));
+                    HPLEDMDevice device = new HPLEDMDevice(Printer("IP_127.0.0.2", "127.0.0.2"), "127.0.0.1", null, new Hashtable());
+                    Assert.True(device.DeviceDiscovery());
+                    Assert.Equal("Contoso LaserJet 1000", device.InternalPrinterStruct.ModelName);
+                    Assert.Equal("CNX1000002", device.InternalPrinterStruct.SerialNumber);
+                    Assert.Equal("2026-08-01", device.InternalPrinterStruct.Version);
+                    Assert.Equal("001B78000002", device.MAC);
+                    Assert.Equal(new string[] { "127.0.0.2", "127.0.0.12" }, device.DeviceAddressList);
+
+                    string product = File.ReadAllText(Path.Combine(ServiceHarness.BaseDir, "pages", "ledm", "DevMgmt", "ProductConfigDyn.xml"));
+                    printer.SetPage("/DevMgmt/ProductConfigDyn.xml", Encoding.UTF8.GetBytes(product.Replace("SerialNumber", "Other")));
+                    HPLEDMDevice partial = new HPLEDMDevice(Printer("IP_127.0.0.2", "127.0.0.2"), "127.0.0.1", null, new Hashtable());
+                    Assert.False(partial.DeviceDiscovery());
+                    Assert.Equal("Contoso LaserJet 1000", partial.InternalPrinterStruct.ModelName);
+                    Assert.Null(partial.InternalPrinterStruct.SerialNumber);
+                }
+            }
+            finally
+            {
+                printer.Stop();
+            }
+        }
+
+        [Fact]
+        public void PlsxmlDeviceReadsProductPageIPv4FirstAndAlerts()
+        {
+            Printer printer = ServiceJobTests.StartPrinter("127.0.0.3", 80, "plsxml");
+            try
+            {
+                using (WithPreferences())
+                {
+                    string page = File.ReadAllText(Path.Combine(ServiceHarness.BaseDir, "pages", "plsxml", "hp", "device", "product_information.xml"));
+                    int end = page.LastIndexOf("</");
+                    printer.SetPage("/hp/device/product_information.xml", Encoding.UTF8.GetBytes(page.Insert(end, "<IPv6Address>fe80::3</IPv6Address>")));
+                    HPPLSXMLDevice device = new HPPLSXMLDevice(Printer("IP_127.0.0.3", "127.0.0.3"), "127.0.0.1", null);
+                    Assert.True(device.DeviceDiscovery());
+                    Assert.Equal("Contoso LaserJet 2000", device.InternalPrinterStruct.ModelName);
+                    Assert.Equal("CNX2000003", device.InternalPrinterStruct.SerialNumber);
+                    Assert.Equal("20260801", device.InternalPrinterStruct.Version);
+                    Assert.Equal("001B78000003", device.MAC);
+                    Assert.Equal(new string[] { "127.0.0.3", "fe80::3" }, device.DeviceAddressList);
+
+                    Assert.False(device.ProcessEvents());
+                    printer.SetPage("/hp/device/alerts.xml", Encoding.UTF8.GetBytes("<Alerts><Status><Code>10001</Code></Status></Alerts>"));
+                    Assert.True(device.ProcessEvents());
+                }
+            }
+            finally
+            {
+                printer.Stop();
+            }
+        }
+
+        [Fact]
+        public void ConnectionTypeComesFromThePortName()
+        {
+            using (WithPreferences())
+            {
+                Func<string, HPLEDMDevice> create = port => new HPLEDMDevice(Printer(port, null), "127.0.0.1", null, new Hashtable());
+                FieldInfo connection = typeof(HPDevice).GetField("_connection", BindingFlags.Instance | BindingFlags.NonPublic);
+                HPLEDMDevice usb = create("usb002");
+                Assert.Equal(ConnectionType.USB, connection.GetValue(usb));
+                Assert.False(usb.InternalPrinterStruct.IsNetworked);
+                Assert.Equal(ConnectionType.WSD, connection.GetValue(create("WSD-1234")));
+                Assert.Equal(ConnectionType.FILE, connection.GetValue(create("FILE:")));
+                HPLEDMDevice network = create("IP_127.0.0.9");
+                Assert.Equal(ConnectionType.NETWORK, connection.GetValue(network));
+                Assert.True(network.InternalPrinterStruct.IsNetworked);
+            }
+        }
+
+        /// <summary>
+        /// A device that answers with its MAC at one address only, and records each address asked.
+        /// </summary>
+        private class FakeDevice : IHPDevice
+        {
+            public readonly List<string> Tried = new List<string>();
+            public string Answering;
+            public string AnsweringMac;
+            private string _address;
+            private string _mac;
+
+            public event DeviceConnectionChange DeviceConnectionChangeEvent { add { } remove { } }
+            public bool DeviceDiscovery() { throw new NotSupportedException(); }
+            public string[] AddressList { get; set; }
+            public string MAC { get { return _mac; } }
+            public string SetAddress { set { _address = value; } }
+            public string EmulationFolderLocation { get; set; }
+            public string Address { get { return _address; } }
+            public string DriverName { get { return null; } }
+            public string HostName { get { return null; } }
+            public string PortName { get { return null; } }
+            public string PrinterName { get { return null; } }
+            public string[] IPv6Addresses { get; set; }
+            public string DeviceGUID { get { return null; } }
+            public PRINTER_INFORMATION_TRANSPORT_STRUCT InternalPrinterStruct { get { return null; } }
+            public string[] DeviceAddressList { get { return null; } }
+            public bool IsDeviceConnected { get { return false; } }
+            public bool IsRegisteredForEvents { get { return false; } }
+            public bool CanReceiveKickEvents { get; set; }
+            public DeviceResponse GetRequest(DeviceRequest Request) { throw new NotSupportedException(); }
+            public ArrayList MultipleGetRequest(ArrayList Requests) { throw new NotSupportedException(); }
+            public DeviceResponse PostRequest(DeviceRequest Request) { throw new NotSupportedException(); }
+            public DeviceResponse PutRequest(DeviceRequest Request) { throw new NotSupportedException(); }
+            public DeviceResponse DeleteRequest(DeviceRequest Request) { throw new NotSupportedException(); }
+            public bool USBPing() { throw new NotSupportedException(); }
+            public bool RegisterEventListener() { throw new NotSupportedException(); }
+            public bool ProcessEvents() { throw new NotSupportedException(); }
+            public bool UnregisterEventListener() { throw new NotSupportedException(); }
+
+            public bool MACSet()
+            {
+                Tried.Add(_address);
+                _mac = (_address == Answering) ? AnsweringMac : null;
+                return _mac != null;
+            }
+        }
+
+        [Fact]
+        public void RediscoveryTriesCurrentAddressThenListThenIPv6AndMatchesTheMac()
+        {
+            using (WithPreferences())
+            {
+                FakeDevice device = new FakeDevice { SetAddress = "127.0.0.2", Answering = "127.0.0.5", AnsweringMac = "00:1b:78:00:00:05" };
+                DiscoverDevice discover = new DiscoverDevice(device, ConnectionType.NETWORK, "IP_127.0.0.2", new string[] { "", "127.0.0.2", "127.0.0.4", "127.0.0.5", "127.0.0.6" }, "001B78000005");
+                Assert.True(discover.Discover());
+                Assert.Equal(new string[] { "127.0.0.2", "127.0.0.4", "127.0.0.5" }, device.Tried);
+                Assert.Equal("127.0.0.5", device.Address);
+                Assert.Equal("127.0.0.5", AppUtilities.GetPersistedValue("IP_127.0.0.2", "IPAddress"));
+
+                FakeDevice other = new FakeDevice { SetAddress = "127.0.0.2", Answering = "127.0.0.4", AnsweringMac = "001B78000099", IPv6Addresses = new string[] { "fe80::4" } };
+                Assert.False(new DiscoverDevice(other, ConnectionType.NETWORK, "IP_127.0.0.8", new string[] { "127.0.0.4" }, "001B78000005").Discover());
+                Assert.Equal(new string[] { "127.0.0.2", "127.0.0.4", "fe80::4" }, other.Tried);
+                Assert.Equal("127.0.0.2", other.Address);
+            }
+        }
+
+        /// <summary>
+        /// A device connection that answers with fixed bytes and takes whatever is written.
+        /// </summary>
+        private class AnswerStream : MemoryStream
+        {
+            public AnswerStream(string answer)
+                : base(Encoding.ASCII.GetBytes(answer))
+            {
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+            }
+        }
+
+        private class FailingStream : AnswerStream
+        {
+            public FailingStream()
+                : base("")
+            {
+            }
+
+            public override int ReadByte()
+            {
+                throw new IOException("connection reset");
+            }
+        }
+
+        [Fact]
+        public void HttpProxyTellsCompleteCutShortClosedAndFailedResponses()
+        {
+            HttpProxy proxy = new HttpProxy();
+            string request = "GET /DevMgmt/ProductConfigDyn.xml HTTP/1.1\r\nHost: localhost\r\n\r\n";
+
+            Assert.Equal(HttpProxyReturnValue.RESULT_SUCCESS, proxy.DoRequest(new AnswerStream("HTTP/1.1 201 Created\r\nLocation: http://127.0.0.2:8080/x/1\r\nContent-Length: 5\r\n\r\nhello"), request));
+            Assert.Equal("201", proxy.Response.ResponseCode);
+            Assert.Equal("hello", Encoding.ASCII.GetString(proxy.ResponseData));
+            Assert.Equal("http://127.0.0.2:8080/x/1", proxy.Location);
+
+            Assert.Equal(HttpProxyReturnValue.RESULT_SUCCESS, proxy.DoRequest(new AnswerStream("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n3\r\nabc\r\n2\r\nde\r\n0\r\n\r\n"), request));
+            Assert.Equal("abcde", Encoding.ASCII.GetString(proxy.ResponseData));
+
+            Assert.Equal(HttpProxyReturnValue.RESULT_HTTP_ERROR, proxy.DoRequest(new AnswerStream("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n"), request));
+            Assert.Equal("404", proxy.Response.ResponseCode);
+
+            Assert.Equal(HttpProxyReturnValue.RESULT_HTTP_NEED_TO_RECONNECT, proxy.DoRequest(new AnswerStream("HTTP/1.1 200 OK\r\nConnection: close\r\nContent-Length: 2\r\n\r\nok"), request));
+            Assert.Equal(HttpProxyReturnValue.RESULT_HTTP_NEED_TO_RECONNECT, proxy.DoRequest(new AnswerStream("HTTP/1.1 200 OK\r\n\r\nto the end"), request));
+            Assert.Equal("to the end", Encoding.ASCII.GetString(proxy.ResponseData));
+
+            Assert.Equal(HttpProxyReturnValue.RESULT_NOT_ALL_DATA, proxy.DoRequest(new AnswerStream("HTTP/1.1 200 OK\r\nContent-Length: 10\r\n\r\nhello"), request));
+            Assert.Equal(HttpProxyReturnValue.RESULT_NOT_ALL_DATA, proxy.DoRequest(new AnswerStream("HTTP/1.1 200 OK\r\nContent-"), request));
+            Assert.Equal(HttpProxyReturnValue.RESULT_NOT_ALL_DATA, proxy.DoRequest(new AnswerStream(""), request));
+
+            Assert.Equal(HttpProxyReturnValue.RESULT_SOCKET_ERROR, proxy.DoRequest(new FailingStream(), request));
+        }
+    }
+}
