@@ -144,53 +144,6 @@ namespace CyvoNex.Tests
             }
         }
 
-        /// <summary>
-        /// A device that answers with its MAC at one address only, and records each address asked.
-        /// </summary>
-        private class FakeDevice : IHPDevice
-        {
-            public readonly List<string> Tried = new List<string>();
-            public string Answering;
-            public string AnsweringMac;
-            private string _address;
-            private string _mac;
-
-            public event DeviceConnectionChange DeviceConnectionChangeEvent { add { } remove { } }
-            public bool DeviceDiscovery() { throw new NotSupportedException(); }
-            public string[] AddressList { get; set; }
-            public string MAC { get { return _mac; } }
-            public string SetAddress { set { _address = value; } }
-            public string EmulationFolderLocation { get; set; }
-            public string Address { get { return _address; } }
-            public string DriverName { get { return null; } }
-            public string HostName { get { return null; } }
-            public string PortName { get { return null; } }
-            public string PrinterName { get { return null; } }
-            public string[] IPv6Addresses { get; set; }
-            public string DeviceGUID { get { return null; } }
-            public PRINTER_INFORMATION_TRANSPORT_STRUCT InternalPrinterStruct { get { return null; } }
-            public string[] DeviceAddressList { get { return null; } }
-            public bool IsDeviceConnected { get { return false; } }
-            public bool IsRegisteredForEvents { get { return false; } }
-            public bool CanReceiveKickEvents { get; set; }
-            public DeviceResponse GetRequest(DeviceRequest Request) { throw new NotSupportedException(); }
-            public ArrayList MultipleGetRequest(ArrayList Requests) { throw new NotSupportedException(); }
-            public DeviceResponse PostRequest(DeviceRequest Request) { throw new NotSupportedException(); }
-            public DeviceResponse PutRequest(DeviceRequest Request) { throw new NotSupportedException(); }
-            public DeviceResponse DeleteRequest(DeviceRequest Request) { throw new NotSupportedException(); }
-            public bool USBPing() { throw new NotSupportedException(); }
-            public bool RegisterEventListener() { throw new NotSupportedException(); }
-            public bool ProcessEvents() { throw new NotSupportedException(); }
-            public bool UnregisterEventListener() { throw new NotSupportedException(); }
-
-            public bool MACSet()
-            {
-                Tried.Add(_address);
-                _mac = (_address == Answering) ? AnsweringMac : null;
-                return _mac != null;
-            }
-        }
-
         [Fact]
         public void RediscoveryTriesCurrentAddressThenListThenIPv6AndMatchesTheMac()
         {

@@ -24,6 +24,7 @@ namespace CyvoNex.Tests
     public class ServiceHarness : IDisposable
     {
         public static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly FakeDevice Placeholder = new FakeDevice();
         private static int _count;
 
         public readonly string Root;
@@ -73,6 +74,9 @@ namespace CyvoNex.Tests
         /// </summary>
         public ServiceHarness Start()
         {
+            // The UDP listener is process-wide; this device without addresses keeps its list from
+            // emptying, which would abort its thread (and that abort races with its own close).
+            UdpListener.Instance().RegisterUdpListener(Placeholder);
             Service = new CyvoNex();
             typeof(ServiceBase).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(Service, new object[] { new string[] { Path.Combine(Root, "CyvoNex.exe"), "true" } });
@@ -209,6 +213,7 @@ namespace CyvoNex.Tests
             }
             RemotingServices.Disconnect(Callback);
             Thread.Sleep(200);
+            HPDebug.DebugOutput.Configure(0, null);
             if (Environment.GetEnvironmentVariable("KEEP_TEST_ROOT") == null) Directory.Delete(Root, true);
             string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MellaDor", AppName);
             if (Directory.Exists(settings))
@@ -260,6 +265,53 @@ namespace CyvoNex.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
+        }
+    }
+
+    /// <summary>
+    /// A device that answers with its MAC at one address only, and records each address asked.
+    /// </summary>
+    public class FakeDevice : IHPDevice
+    {
+        public readonly List<string> Tried = new List<string>();
+        public string Answering;
+        public string AnsweringMac;
+        private string _address;
+        private string _mac;
+
+        public event DeviceConnectionChange DeviceConnectionChangeEvent { add { } remove { } }
+        public bool DeviceDiscovery() { throw new NotSupportedException(); }
+        public string[] AddressList { get; set; }
+        public string MAC { get { return _mac; } }
+        public string SetAddress { set { _address = value; } }
+        public string EmulationFolderLocation { get; set; }
+        public string Address { get { return _address; } }
+        public string DriverName { get { return null; } }
+        public string HostName { get { return null; } }
+        public string PortName { get { return null; } }
+        public string PrinterName { get { return null; } }
+        public string[] IPv6Addresses { get; set; }
+        public string DeviceGUID { get { return null; } }
+        public PRINTER_INFORMATION_TRANSPORT_STRUCT InternalPrinterStruct { get { return null; } }
+        public string[] DeviceAddressList { get { return null; } }
+        public bool IsDeviceConnected { get { return false; } }
+        public bool IsRegisteredForEvents { get { return false; } }
+        public bool CanReceiveKickEvents { get; set; }
+        public DeviceResponse GetRequest(DeviceRequest Request) { throw new NotSupportedException(); }
+        public ArrayList MultipleGetRequest(ArrayList Requests) { throw new NotSupportedException(); }
+        public DeviceResponse PostRequest(DeviceRequest Request) { throw new NotSupportedException(); }
+        public DeviceResponse PutRequest(DeviceRequest Request) { throw new NotSupportedException(); }
+        public DeviceResponse DeleteRequest(DeviceRequest Request) { throw new NotSupportedException(); }
+        public bool USBPing() { throw new NotSupportedException(); }
+        public bool RegisterEventListener() { throw new NotSupportedException(); }
+        public bool ProcessEvents() { throw new NotSupportedException(); }
+        public bool UnregisterEventListener() { throw new NotSupportedException(); }
+
+        public bool MACSet()
+        {
+            Tried.Add(_address);
+            _mac = (_address == Answering) ? AnsweringMac : null;
+            return _mac != null;
         }
     }
 }

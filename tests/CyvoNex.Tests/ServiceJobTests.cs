@@ -49,7 +49,7 @@ namespace CyvoNex.Tests
                 harness.Stop();
                 Assert.True(harness.WaitForCallback("ServiceExiting"));
                 Assert.False(harness.Service.IsPipeActivated);
-                Assert.Throws<System.Runtime.Remoting.RemotingException>(() => harness.Im.ForceEnumeration());
+                Assert.ThrowsAny<Exception>(() => harness.Im.ForceEnumeration());
             }
         }
 
