@@ -104,6 +104,11 @@ namespace CyvoNex
             this.CanShutdown = true;
 
             // 
+            // We will accept pause and continue
+            // 
+            this.CanPauseAndContinue = true;
+
+            // 
             // We need a service name
             // 
             this.ServiceName = "CyvoNex";
