@@ -473,5 +473,19 @@ namespace CyvoNex.Tests
                 Assert.Contains("unexpected content", harness.Log);
             }
         }
+
+        [Fact]
+        public void MemoryRefreshRunsAtMostOnceInTenSeconds()
+        {
+            using (ServiceHarness harness = new ServiceHarness().Start())
+            {
+                AppUtilities.savedDate = DateTime.Now.AddSeconds(-11);
+                AppUtilities.RefreshMemory();
+                AppUtilities.RefreshMemory();
+                string log = harness.Log;
+                Assert.Equal(1, log.Split(new string[] { "RefreshMemory Executed" }, StringSplitOptions.None).Length - 1);
+                Assert.DoesNotContain("AppUtilities.RefreshMemory():", log);
+            }
+        }
     }
 }
