@@ -148,6 +148,17 @@ namespace CyvoNex.Tests
                     Assert.Equal(new string[] { "127.0.0.2" }, device.DeviceAddressList);
                     Assert.Equal("127.0.0.2", AppUtilities.GetPersistedValue("IP_127.0.0.2", "IPAddress"));
                     Assert.Equal("001B78000002", AppUtilities.GetPersistedValue("IP_127.0.0.2", "MacAddress"));
+
+                    harness.Im.UnregisterForConnectionChangeEvents(harness.ClientGuid);
+                    printer.Stop();
+                    bool success;
+                    harness.Get(device.DeviceGUID, "/DevMgmt/ProductConfigDyn.xml", out success);
+                    Assert.False(device.IsDeviceConnected);
+                    printer = StartPrinter("127.0.0.2", 8080, "ledm");
+                    harness.Invoke("DeviceDiscoveryTimer_Tick", (object)null);
+                    Assert.True(ServiceHarness.WaitFor(() => device.IsDeviceConnected));
+                    System.Threading.Thread.Sleep(500);
+                    Assert.Single(harness.Callbacks, line => line.StartsWith("ConnectionChange"));
                 }
                 finally
                 {
