@@ -87,6 +87,7 @@ namespace CyvoNexClient
                         Fail("could not unregister: " + e.Message);
                     }
                 }
+                ChannelServices.UnregisterChannel(channel);
             }
         }
 

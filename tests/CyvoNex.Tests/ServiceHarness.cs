@@ -214,7 +214,7 @@ namespace CyvoNex.Tests
             RemotingServices.Disconnect(Callback);
             Thread.Sleep(200);
             HPDebug.DebugOutput.Configure(0, null);
-            if (Environment.GetEnvironmentVariable("KEEP_TEST_ROOT") == null) Directory.Delete(Root, true);
+            Directory.Delete(Root, true);
             string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MellaDor", AppName);
             if (Directory.Exists(settings))
             {
