@@ -258,7 +258,7 @@ namespace CyvoNex
         private void ObtainLegacyKeyInformation()
         {
             // Get the registry key for the Legacy Devices (finds the legacy directory)
-            if (_enumFromFile)
+            if (!_enumFromFile)
             {
                 string installFolder = null;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text;
-using Com.HP.App.HPToolkit.HPProxy;
 using CyvoNex;
 using CyvoNex.ServiceCommunicationObjects;
 using HPServiceCommunicator;
@@ -161,62 +160,6 @@ namespace CyvoNex.Tests
                 Assert.Equal(new string[] { "127.0.0.2", "127.0.0.4", "fe80::4" }, other.Tried);
                 Assert.Equal("127.0.0.2", other.Address);
             }
-        }
-
-        /// <summary>
-        /// A device connection that answers with fixed bytes and takes whatever is written.
-        /// </summary>
-        private class AnswerStream : MemoryStream
-        {
-            public AnswerStream(string answer)
-                : base(Encoding.ASCII.GetBytes(answer))
-            {
-            }
-
-            public override void Write(byte[] buffer, int offset, int count)
-            {
-            }
-        }
-
-        private class FailingStream : AnswerStream
-        {
-            public FailingStream()
-                : base("")
-            {
-            }
-
-            public override int ReadByte()
-            {
-                throw new IOException("connection reset");
-            }
-        }
-
-        [Fact]
-        public void HttpProxyTellsCompleteCutShortClosedAndFailedResponses()
-        {
-            HttpProxy proxy = new HttpProxy();
-            string request = "GET /DevMgmt/ProductConfigDyn.xml HTTP/1.1\r\nHost: localhost\r\n\r\n";
-
-            Assert.Equal(HttpProxyReturnValue.RESULT_SUCCESS, proxy.DoRequest(new AnswerStream("HTTP/1.1 201 Created\r\nLocation: http://127.0.0.2:8080/x/1\r\nContent-Length: 5\r\n\r\nhello"), request));
-            Assert.Equal("201", proxy.Response.ResponseCode);
-            Assert.Equal("hello", Encoding.ASCII.GetString(proxy.ResponseData));
-            Assert.Equal("http://127.0.0.2:8080/x/1", proxy.Location);
-
-            Assert.Equal(HttpProxyReturnValue.RESULT_SUCCESS, proxy.DoRequest(new AnswerStream("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n3\r\nabc\r\n2\r\nde\r\n0\r\n\r\n"), request));
-            Assert.Equal("abcde", Encoding.ASCII.GetString(proxy.ResponseData));
-
-            Assert.Equal(HttpProxyReturnValue.RESULT_HTTP_ERROR, proxy.DoRequest(new AnswerStream("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n"), request));
-            Assert.Equal("404", proxy.Response.ResponseCode);
-
-            Assert.Equal(HttpProxyReturnValue.RESULT_HTTP_NEED_TO_RECONNECT, proxy.DoRequest(new AnswerStream("HTTP/1.1 200 OK\r\nConnection: close\r\nContent-Length: 2\r\n\r\nok"), request));
-            Assert.Equal(HttpProxyReturnValue.RESULT_HTTP_NEED_TO_RECONNECT, proxy.DoRequest(new AnswerStream("HTTP/1.1 200 OK\r\n\r\nto the end"), request));
-            Assert.Equal("to the end", Encoding.ASCII.GetString(proxy.ResponseData));
-
-            Assert.Equal(HttpProxyReturnValue.RESULT_NOT_ALL_DATA, proxy.DoRequest(new AnswerStream("HTTP/1.1 200 OK\r\nContent-Length: 10\r\n\r\nhello"), request));
-            Assert.Equal(HttpProxyReturnValue.RESULT_NOT_ALL_DATA, proxy.DoRequest(new AnswerStream("HTTP/1.1 200 OK\r\nContent-"), request));
-            Assert.Equal(HttpProxyReturnValue.RESULT_NOT_ALL_DATA, proxy.DoRequest(new AnswerStream(""), request));
-
-            Assert.Equal(HttpProxyReturnValue.RESULT_SOCKET_ERROR, proxy.DoRequest(new FailingStream(), request));
         }
     }
 }

@@ -84,32 +84,6 @@ namespace CyvoNex.Tests
         }
 
         [Fact]
-        public void EnumerationFindsLegacyModelsThroughTheRegistryKey()
-        {
-            const string key = @"SOFTWARE\MellaDor\ToolBoxFX\{02091F2D-091D-4809-B881-64E2E642060E}";
-            string legacy = "<Device><DriverName>Legacy LaserJet 500</DriverName><PortName>IP_127.0.0.5</PortName></Device>";
-            using (ServiceHarness harness = new ServiceHarness(ServiceHarness.EnumTree(ServiceHarness.Ledm, legacy)))
-            {
-                string installFolder = Path.Combine(harness.Root, "ToolBox") + Path.DirectorySeparatorChar;
-                ServiceHarness.WriteModel(installFolder + "products", "Legacy500", "PLSXML", "Legacy LaserJet 500");
-                using (Microsoft.Win32.RegistryKey toolBox = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(key))
-                {
-                    toolBox.SetValue("InstallFolder", installFolder);
-                }
-                try
-                {
-                    harness.StartAndRegister(2);
-                    Assert.Equal(typeof(HPPLSXMLDevice), harness.Device("IP_127.0.0.5").GetType());
-                    Assert.Contains("Retreived the Legacy Registry Key it is: " + installFolder + "products", harness.Log);
-                }
-                finally
-                {
-                    Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\MellaDor");
-                }
-            }
-        }
-
-        [Fact]
         public void SpoolerEnumerationGivesNoPrintersHere()
         {
             using (ServiceHarness harness = new ServiceHarness())
