@@ -66,7 +66,7 @@ namespace CyvoNex
             IFormatter formatter = new SoapFormatter();
             System.IO.Stream stream = null;
 
-            Hashtable table = null;
+            Hashtable table = new Hashtable();
             try
             {
                 // Get the commone application data directory
@@ -102,6 +102,12 @@ namespace CyvoNex
             catch (SerializationException se)
             {
                 HPDebug.DebugOutput.WriteLine("Persistance Deserialization Error: {0}", HPDebugConstant, se.Message);
+            }
+            catch (IOException ioe)
+            {
+                // The file is there but could not be read (locked, for one): no table to write over.
+                HPDebug.DebugOutput.WriteLine("Persistance Error: {0}", HPDebugConstant, ioe.Message);
+                table = null;
             }
             catch (Exception e)
             {
@@ -173,7 +179,7 @@ namespace CyvoNex
             Hashtable table = GetPersistedTable(portName);
             if (table == null)
             {
-                table = new Hashtable();
+                return;
             }
 
             table[key] = value;
@@ -260,13 +266,14 @@ namespace CyvoNex
 
         public static DateTime savedDate = DateTime.Now;
 
+        private static Mutex mutex = new Mutex();
+
         /// <summary>
         /// Performs a garbage collection and uses the SetProcessWorkingSetSize if running on Windows NT
         /// to reduce the working set of the service.
         /// </summary>
         public static void RefreshMemory()
         {
-            Mutex mutex = new Mutex();
             bool timeForRefresh = false;
             
             HPDebug.DebugOutput.WriteLine("AppUtilities:RefreshMemory Called.", DebugConstant);
@@ -310,12 +317,14 @@ namespace CyvoNex
                         HPDebug.DebugOutput.WriteLine("AppUtilities.RefreshMemory(): {0}", DebugConstant, e.Message);
                     }
                 }
-
-                mutex.ReleaseMutex();
             }
             catch (Exception e)
             {
                 HPDebug.DebugOutput.WriteLine("AppUtilities:RefreshMemory: " + e.Message, DebugConstant);
+            }
+            finally
+            {
+                mutex.ReleaseMutex();
             }
         }
         #endregion

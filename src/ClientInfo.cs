@@ -176,6 +176,7 @@ namespace CyvoNex
                         if (subPacket.EventType == advEvent)
                         {
                             EventKick(listenerDevicePacket);
+                            return;
                         }
                     }
                 }

@@ -195,10 +195,11 @@ namespace CyvoNex
         public void FireLEDMEventToHPDevice(object stateinfo)
         {
             // If we have any attached clients, fire event...
-            if (myLedmUsbEventDelEvent != null && myLedmUsbEventDelEvent.GetInvocationList().Length > 0)
+            LEDMUSBEventDel ledmUsbEvent = myLedmUsbEventDelEvent;
+            if (ledmUsbEvent != null && ledmUsbEvent.GetInvocationList().Length > 0)
             {
                 // Fire the event...
-                myLedmUsbEventDelEvent();
+                ledmUsbEvent();
             }
         }
 

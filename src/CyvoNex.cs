@@ -466,7 +466,6 @@ namespace CyvoNex
             catch (Exception ex)
             {
                 DebugOutput.WriteLine("Service: DeviceEnumeration - FATAL ERROR. POSSIBLE INVALID DEVICE LIST! :: {0}", 3, ex.Message);
-                throw;
             }
 
             DebugOutput.WriteLine("Exiting DeviceEnumeration method in Service.", 3);
@@ -679,7 +678,7 @@ namespace CyvoNex
                             String fullPath = _productsDirectory + @"\" + currentModel.name;
                             emulationPath = LocateEmulationFiles(fullPath);
                         }
-                        if (legacyModel != null)
+                        else if (legacyModel != null)
                         {
                             String fullPath = _legacyProductsDirectory + @"\" + legacyModel.name;
                             emulationPath = LocateEmulationFiles(fullPath);
@@ -1078,7 +1077,7 @@ namespace CyvoNex
                     if (device.IsRegisteredForEvents)
                     {
                         unregistered = false;
-                        this.Im_ClientUnregisterForEventsEvent(device.DeviceGUID, "ANY", ref unregistered);
+                        unregistered = device.UnregisterEventListener();
                     }
                 }
 
@@ -1696,15 +1695,18 @@ namespace CyvoNex
 
                 try
                 {
-                    foreach (ClientInfo client in this.SyncdClients.Values)
+                    lock (SyncdClients)
                     {
-                        if (client.IsRegisteredForConnectionEvents)
+                        foreach (ClientInfo client in this.SyncdClients.Values)
                         {
-                            ArrayList deviceData = new ArrayList();
-                            deviceData.Add(Guid);
-                            deviceData.Add(connectionState);
+                            if (client.IsRegisteredForConnectionEvents)
+                            {
+                                ArrayList deviceData = new ArrayList();
+                                deviceData.Add(Guid);
+                                deviceData.Add(connectionState);
 
-                            System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(client.ConnectionChangeKickToClient), deviceData);
+                                System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(client.ConnectionChangeKickToClient), deviceData);
+                            }
                         }
                     }
                 }

@@ -51,8 +51,8 @@ namespace CyvoNex
         }
 
         /// <summary>
-        /// Returns true only when a working address was found; for network ports the last good
-        /// address is also persisted as "IPAddress" under the port name.
+        /// Returns true only when a working address was found, or for a FILE port; for network ports
+        /// the last good address is also persisted as "IPAddress" under the port name.
         /// </summary>
         public bool Discover()
         {
@@ -263,15 +263,14 @@ namespace CyvoNex
             }
             else
             {
-                // FILE ports are logged as success but return false, so callers treat them as not
-                // rediscovered.
+                // FILE ports have no address to check and count as discovered.
                 if (_connectionType == ConnectionType.FILE)
                 {
                     // Non-IP queue type connection...
 
                     DebugOutput.WriteLine("   using FILE, returing true for port {0}", 1, _portName);
                     DebugOutput.WriteLine("DiscoverDevice.Discover({0}) Exiting", 1, _portName);
-                    return (false);
+                    return (true);
                 }
                 else
                 {

@@ -259,11 +259,12 @@ namespace CyvoNex
         /// <date>11/5/07</date>
         protected void FireConnectionChangeEvent(string Guid, ServiceCommunicator.ConnectionState connectionState)
         {
-            if (m_DeviceConnectionEvent != null)
+            DeviceConnectionChange connectionEvent = m_DeviceConnectionEvent;
+            if (connectionEvent != null)
             {
-                if (m_DeviceConnectionEvent.GetInvocationList().Length > 0)
+                if (connectionEvent.GetInvocationList().Length > 0)
                 {
-                    m_DeviceConnectionEvent(Guid, connectionState);
+                    connectionEvent(Guid, connectionState);
                 }
             }
         }
@@ -835,6 +836,7 @@ namespace CyvoNex
 								{
 									DebugOutput.WriteLine("HPDevice: MultipleGetRequest - Connection was closed after request, {0}.  Re-opening connection.", DebugOutput.DEBUG_MED_VERBOSE, Request.RequestUri);
 
+									GetTreeDataEnd(LedmSocket);
 									LedmSocket = GetTreeDataBegin(TimeOut);
 								}
 								catch ( Exception e )
@@ -895,6 +897,10 @@ namespace CyvoNex
 								
 								// now let's exit the loop.
 								break;
+							}
+							else
+							{
+								ResponseObjects.Add (new DeviceResponse(HttpAction.ResponseData, HttpAction.Response.ResponseCode));
 							}
 						}
 						

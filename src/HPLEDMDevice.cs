@@ -337,13 +337,9 @@ namespace CyvoNex
                 string[] parts = agingStamp.Split('-');
                 int epoch = int.Parse(parts[0]);
                 int count = int.Parse(parts[1]);
-                if (epoch > agingStampEpoch)
+                if ((epoch > agingStampEpoch) || ((epoch == agingStampEpoch) && (count > agingStampCount)))
                 {
                     agingStampEpoch = epoch;
-                    highestValue = agingStamp;
-                }
-                if (count > agingStampCount)
-                {
                     agingStampCount = count;
                     highestValue = agingStamp;
                 }
@@ -567,10 +563,15 @@ namespace CyvoNex
             HPDebug.DebugOutput.WriteLine("HPLEDMDevice: BeginUSBThreadListener -- Polling on this USB Port: {0}", 3, PortName);
 
             // A new poller is started only when there is no live listener thread. Repeated
-            // registrations therefore do not stack threads, but each start creates a fresh
-            // AppDomain.
+            // registrations therefore do not stack threads; each start unloads the domain of a
+            // poller that has ended and creates a fresh AppDomain.
             if (_ledmUsbListeningThread == null || (_ledmUsbListeningThread != null && !_ledmUsbListeningThread.IsAlive))
             {
+                if (_ledmUsbListeningThread != null)
+                {
+                    AppDomain.Unload(_usbInterruptDomain);
+                }
+
                 //set up new domain to run on its own and host the thread listener
                 _usbInterruptDomain = AppDomain.CreateDomain("usbInterruptDomain");
                 _usbInterruptDomain.UnhandledException += new UnhandledExceptionEventHandler(OnUsbInterruptDomain_UnhandledException);
@@ -625,9 +626,9 @@ namespace CyvoNex
 			}
 			else
 			{
-                // ok, lets get out
-                this.TearDownLedmUsbListeningThread();
+                // ok, lets get out; this runs on the poller thread, so another thread tears it down
                 this._canReceiveKickEvents = false;                
+                ThreadPool.QueueUserWorkItem(delegate { this.TearDownLedmUsbListeningThread(); });
 			}
 
             HPDebug.DebugOutput.WriteLine("HPLEDMDevice: UsbKickOccurred - Exiting Method", 3);
@@ -641,7 +642,8 @@ namespace CyvoNex
             HPDebug.DebugOutput.WriteLine("HPLEDMDevice: TearDownLedmUsbListeningThread - Entering Method", 3);
 
             // The thread is aborted and the domain unloaded only while the thread is still alive.
-            // If the thread has already ended, _usbInterruptDomain is left loaded.
+            // If the thread has already ended, _usbInterruptDomain is left loaded until the next
+            // BeginUSBThreadListener unloads it.
             if (_ledmUsbListeningThread != null && _ledmUsbListeningThread.IsAlive)
             {
                 try

@@ -111,9 +111,18 @@ namespace CyvoNex
             DriverListModel[] driverModelArry = driverList.Model;
             string[] driverNamesList;
 
+            if (driverModelArry == null)
+            {
+                return;
+            }
+
             foreach (DriverListModel driverModel in driverModelArry)
             {
                 driverNamesList = driverModel.Driver;
+                if (driverNamesList == null)
+                {
+                    continue;
+                }
                 foreach (string driverName in driverNamesList)
                 {
                     this.BaseSet(driverName, driverModel);

@@ -35,7 +35,7 @@ namespace CyvoNex
         /// we must support multi-instancing eventually across all devices.
         /// </para>
         /// </summary>
-        private static UdpListener _instance;
+        private static UdpListener _instance = new UdpListener();
 
         /// <summary>
         /// The thread that will do the kicking.
@@ -87,7 +87,7 @@ namespace CyvoNex
                 HPDebug.DebugOutput.WriteLine("UdpListener: RegisterUdpLister() - acquiring writer lock", DebugConstant);
                 _rwLock.AcquireWriterLock(_lockTimeOut);
 
-                if (_udpListeningThread == null)
+                if (_udpListeningThread == null || !_udpListeningThread.IsAlive)
                 {
                     _udpListeningThread = new Thread(new ThreadStart(DoUdpPortListening));
                     _udpListeningThread.Start();
@@ -166,6 +166,7 @@ namespace CyvoNex
                 catch (SocketException se)
                 {
                     HPDebug.DebugOutput.WriteLine("UdpListener: DoUdpPortListening - Exception : " + se.Message, DebugConstant);
+                    _isListening = false;
                 }
                 catch (ThreadAbortException te)
                 {
@@ -248,7 +249,10 @@ namespace CyvoNex
                                 // Send magic number 43 to identify that we can be interuupted...
                                 int magicNumber = 43;
                                 _udpListeningThread.Abort(magicNumber);
-                                _udpListener.Close();
+                                if (_udpListener != null)
+                                {
+                                    _udpListener.Close();
+                                }
                                 _udpListeningThread = null;
                                 _isListening = false;
                             }

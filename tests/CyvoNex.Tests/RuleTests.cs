@@ -159,6 +159,8 @@ namespace CyvoNex.Tests
                 Assert.False(new DiscoverDevice(other, ConnectionType.NETWORK, "IP_127.0.0.8", new string[] { "127.0.0.4" }, "001B78000005").Discover());
                 Assert.Equal(new string[] { "127.0.0.2", "127.0.0.4", "fe80::4" }, other.Tried);
                 Assert.Equal("127.0.0.2", other.Address);
+
+                Assert.True(new DiscoverDevice(new FakeDevice(), ConnectionType.FILE, "FILE:", null, null).Discover());
             }
         }
     }

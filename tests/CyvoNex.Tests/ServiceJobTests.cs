@@ -1,7 +1,11 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using CyvoNex;
 using CyvoNex.ServiceCommunicationObjects;
 using HPServiceCommunicator;
@@ -60,8 +64,25 @@ namespace CyvoNex.Tests
             string unsupported = "<Device><DriverName>Other Driver</DriverName><PortName>IP_127.0.0.10</PortName></Device>";
             using (ServiceHarness harness = new ServiceHarness(ServiceHarness.EnumTree(ServiceHarness.Ledm, ServiceHarness.Plsxml, ServiceHarness.Usb, unknownKind, unsupported)))
             {
-                ServiceHarness.WriteModel(Path.Combine(harness.Root, "Products"), "LaserModel9000", "NEWKIND", "Contoso LaserJet 9000");
-                harness.StartAndRegister(4);
+                string products = Path.Combine(harness.Root, "Products");
+                ServiceHarness.WriteModel(products, "LaserModel9000", "NEWKIND", "Contoso LaserJet 9000");
+                // A model without drivers and a list without models are skipped; a list that can't be read
+                // fails that enumeration only.
+                foreach (string name in new string[] { "NoDrivers", "NoModels", "Broken" })
+                {
+                    Directory.CreateDirectory(Path.Combine(products, name));
+                }
+                File.WriteAllText(Path.Combine(products, "NoDrivers", "DriverList.xml"), "<DriverList><Model name=\"NoDrivers\" inherits=\"LEDM\" /></DriverList>");
+                File.WriteAllText(Path.Combine(products, "NoModels", "DriverList.xml"), "<DriverList />");
+                File.WriteAllText(Path.Combine(products, "Broken", "DriverList.xml"), "<DriverList>");
+                harness.Start();
+                Assert.True(ServiceHarness.WaitFor(() => harness.Log.Contains("FATAL ERROR")));
+                // The failed enumeration returns; under mono-service an exception out of it ends the process.
+                Assert.True(ServiceHarness.WaitFor(() => harness.Log.Contains("DoDeviceEnumeration: Leaving method.")));
+                File.Delete(Path.Combine(products, "Broken", "DriverList.xml"));
+                harness.Register();
+                harness.Im.ForceEnumeration();
+                Assert.True(ServiceHarness.WaitFor(() => harness.Devices.Count == 4));
                 Assert.Equal(typeof(HPLEDMDevice), harness.Device("IP_127.0.0.2").GetType());
                 Assert.Equal(typeof(HPPLSXMLDevice), harness.Device("IP_127.0.0.3").GetType());
                 Assert.Equal(typeof(HPMarvelLEDMDevice), harness.Device("USB001").GetType());
@@ -203,6 +224,9 @@ namespace CyvoNex.Tests
                     Assert.Equal(2, responses.Count);
                     Assert.Contains("Contoso LaserJet 1000", Text((DeviceResponse)responses[0]));
                     Assert.Contains("001B78000002", Text((DeviceResponse)responses[1]));
+                    harness.Im.HttpMultipleGetRequests(guid, new ArrayList { new DeviceRequest("/Missing.xml"), new DeviceRequest("/DevMgmt/IOConfigDyn.xml") }, ref responses, ref success);
+                    Assert.Equal(404, (int)((DeviceResponse)responses[0]).ResponseCode);
+                    Assert.Contains("001B78000002", Text((DeviceResponse)responses[1]));
 
                     response = null;
                     success = false;
@@ -336,10 +360,15 @@ namespace CyvoNex.Tests
             return device;
         }
 
-        private static string EventTable(string agingStamp)
+        private static string EventTable(params string[] agingStamps)
         {
-            return "<EventTable><Event><AgingStamp>" + agingStamp + "</AgingStamp><EventCategory>JobJobEvent</EventCategory>"
-                + "<Payload><ResourceURI>/Jobs/JobList/2</ResourceURI><ResourceType>Job</ResourceType></Payload></Event></EventTable>";
+            string table = "<EventTable>";
+            foreach (string agingStamp in agingStamps)
+            {
+                table += "<Event><AgingStamp>" + agingStamp + "</AgingStamp><EventCategory>JobJobEvent</EventCategory>"
+                    + "<Payload><ResourceURI>/Jobs/JobList/2</ResourceURI><ResourceType>Job</ResourceType></Payload></Event>";
+            }
+            return table + "</EventTable>";
         }
 
         [Fact]
@@ -348,25 +377,26 @@ namespace CyvoNex.Tests
             Printer printer = StartPrinter("127.0.0.2", 8080, "ledm");
             try
             {
-                using (ServiceHarness harness = new ServiceHarness(ServiceHarness.EnumTree(ServiceHarness.Ledm)))
+                using (ServiceHarness first = new ServiceHarness(ServiceHarness.EnumTree(ServiceHarness.Ledm)))
                 {
-                    harness.StartAndRegister(1);
-                    RegisterForJobEvents(harness);
-                    Assert.Single(printer.RequestLog, "POST /EventMgmt/SubscriptionList.xml");
-                }
-
-                using (ServiceHarness harness = new ServiceHarness(ServiceHarness.EnumTree(ServiceHarness.Ledm)))
-                {
-                    harness.StartAndRegister(1);
-                    IHPDevice device = RegisterForJobEvents(harness);
-                    Assert.Contains("GET /EventMgmt/SubscriptionList.xml", printer.RequestLog);
+                    first.StartAndRegister(1);
+                    RegisterForJobEvents(first);
                     Assert.Single(printer.RequestLog, "POST /EventMgmt/SubscriptionList.xml");
 
-                    bool unregistered = false;
-                    harness.Im.UnregisterForEvents(device.DeviceGUID, harness.ClientGuid, ref unregistered);
-                    Assert.True(unregistered);
-                    Assert.False(device.IsRegisteredForEvents);
-                    Assert.Contains("DELETE /EventMgmt/SubscriptionList.xml/1", printer.RequestLog);
+                    // A second service on this host finds the subscription of the first.
+                    using (ServiceHarness harness = new ServiceHarness(ServiceHarness.EnumTree(ServiceHarness.Ledm)))
+                    {
+                        harness.StartAndRegister(1);
+                        IHPDevice device = RegisterForJobEvents(harness);
+                        Assert.Contains("GET /EventMgmt/SubscriptionList.xml", printer.RequestLog);
+                        Assert.Single(printer.RequestLog, "POST /EventMgmt/SubscriptionList.xml");
+
+                        bool unregistered = false;
+                        harness.Im.UnregisterForEvents(device.DeviceGUID, harness.ClientGuid, ref unregistered);
+                        Assert.True(unregistered);
+                        Assert.False(device.IsRegisteredForEvents);
+                        Assert.Contains("DELETE /EventMgmt/SubscriptionList.xml/1", printer.RequestLog);
+                    }
                 }
             }
             finally
@@ -405,6 +435,13 @@ namespace CyvoNex.Tests
                     Assert.True(ServiceHarness.WaitFor(() => AppUtilities.GetPersistedValue("IP_127.0.0.2", "AgingStamp") == "1-2"));
                     System.Threading.Thread.Sleep(500);
                     Assert.Single(harness.Kicks);
+
+                    // A table with two matching events is one kick.
+                    harness.Im.UpdateEventsForDevice(device.DeviceGUID, harness.ClientGuid, new ServiceCommunicator.EventTypes[] { ServiceCommunicator.EventTypes.JobJobEvent }, ref registered);
+                    printer.SetPage("/EventMgmt/EventTable.xml", Encoding.UTF8.GetBytes(EventTable("1-3", "1-4")));
+                    Assert.True(ServiceHarness.WaitFor(() => harness.Kicks.Count == 2, 15000));
+                    System.Threading.Thread.Sleep(500);
+                    Assert.Equal(2, harness.Kicks.Count);
                 }
             }
             finally
@@ -435,6 +472,24 @@ namespace CyvoNex.Tests
             {
                 printer.Stop();
             }
+
+            // A listener whose thread ended on a socket error (its port taken) starts again at the next registration.
+            UdpListener listener = (UdpListener)Activator.CreateInstance(typeof(UdpListener), true);
+            FieldInfo thread = typeof(UdpListener).GetField("_udpListeningThread", BindingFlags.Instance | BindingFlags.NonPublic);
+            Socket taken = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            taken.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+            taken.Bind(new IPEndPoint(IPAddress.Any, 0));
+            int port = ((IPEndPoint)taken.LocalEndPoint).Port;
+            typeof(UdpListener).GetField("_defaultPort", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(listener, port.ToString());
+            FakeDevice first = new FakeDevice(), second = new FakeDevice();
+            listener.RegisterUdpListener(first);
+            Assert.True(((Thread)thread.GetValue(listener)).Join(5000));
+            taken.Close();
+            listener.RegisterUdpListener(second);
+            Assert.True(ServiceHarness.WaitFor(() => listener.IsListening));
+            listener.UnregisterUdpListener(first);
+            listener.UnregisterUdpListener(second);
+            Assert.False(listener.IsListening);
         }
 
         [Fact]
