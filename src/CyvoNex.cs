@@ -1070,13 +1070,12 @@ namespace CyvoNex
                     DebugOutput.WriteLine(x.Message, 3);
                 }
 
-                // Kickback events to clients to let them know they should unwire from device
+                // Release the event listeners of the devices still registered for events
                 bool unregistered;
                 foreach (IHPDevice device in this.SyncdDevices.Values)
                 {
                     if (device.IsRegisteredForEvents)
                     {
-                        unregistered = false;
                         unregistered = device.UnregisterEventListener();
                     }
                 }
