@@ -228,7 +228,7 @@ namespace CyvoNex
         private static StringBuilder GetPersistenceDirectory()
         {
             StringBuilder path = new StringBuilder(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
-            string appName = (string)HPTools.Preferences.GetValue((object)"AppName");
+            string appName = (string)HPTools.Preferences.GetValue("AppName");
             if (appName == null)
             {
                 appName = string.Empty;
@@ -298,9 +298,9 @@ namespace CyvoNex
                         int minWorkingSet;
                         int maxWorkingSet;
 
-                        minWorkingSet = ((IntPtr)HPTools.Preferences.GetValue((object)"MinWorkingSet")).ToInt32();
+                        minWorkingSet = ((IntPtr)HPTools.Preferences.GetValue("MinWorkingSet")).ToInt32();
 
-                        maxWorkingSet = ((IntPtr)HPTools.Preferences.GetValue((object)"MaxWorkingSet")).ToInt32();
+                        maxWorkingSet = ((IntPtr)HPTools.Preferences.GetValue("MaxWorkingSet")).ToInt32();
 
                         GC.Collect();
                         GC.WaitForPendingFinalizers();

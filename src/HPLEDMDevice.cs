@@ -1268,18 +1268,18 @@ namespace CyvoNex
 
             if (setType == SetType.Change)
             {
-                DeviceRequest request = new DeviceRequest(subscriptionUrl, ((XmlDataModel)ledmSubscribeObj).ExtractXmlData(), null);
+                DeviceRequest request = new DeviceRequest(subscriptionUrl, ledmSubscribeObj.ExtractXmlData(), null);
                 response = PutRequest(request);
             }
             else if (setType == SetType.New)
             {
-                DeviceRequest request = new DeviceRequest(subscriptionUrl, ((XmlDataModel)ledmSubscribeObj).ExtractXmlData(), (string)null);
+                DeviceRequest request = new DeviceRequest(subscriptionUrl, ledmSubscribeObj.ExtractXmlData(), null);
                 response = PostRequest(request);
             }
 
             if (response != null)
             {
-                return (string)response.Location;
+                return response.Location;
             }
 
             return null;
