@@ -491,10 +491,6 @@ namespace CyvoNex
         {
             // Runs the native MAC lookup, then fills either the IPv4 address or the IPv6 list for
             // the one device found; the two results never both hold.
-            const int hrSuccess = 0;  // A successful API call.
-            // Must equal SDI_NO_V6_ADDRESSES, which is the 34th member of SDIERR and so has the
-            // value 33.
-            const int hrSdiNoV6Addresses = 33; // A tag that indicates that no IPv6 addresses were found.
 
             bool discoverySucceeded = false;
 
@@ -513,7 +509,7 @@ namespace CyvoNex
                     // Check if printer is discovered...
 
                     SDIERR hr = SDI_discoverMAC(macAddress, null, IntPtr.Zero, IntPtr.Zero);
-                    if ((int)hr == hrSuccess)
+                    if (hr == SDIERR.SDI_SUCCESS)
                     {
                         // Check for a count...
 
@@ -529,7 +525,7 @@ namespace CyvoNex
                             // Extract the IP Address from the discovered device at index 0
 
                             hr = SDI_getIPv6Addresses(0, null, 0, out bufSize, out numCopied);
-                            if ((int)hr == hrSdiNoV6Addresses)
+                            if (hr == SDIERR.SDI_NO_V6_ADDRESSES)
                             {
                                 // Get the IP address...
 
@@ -539,7 +535,7 @@ namespace CyvoNex
                                     uint bufSize1 = numCopied;
                                     StringBuilder ipAddr = new StringBuilder((int)numCopied);
                                     hr = SDI_getIPAddress(0, ipAddr, bufSize1, out numCopied);
-                                    if ((int)hr == hrSuccess)
+                                    if (hr == SDIERR.SDI_SUCCESS)
                                     {
                                         _ipv4DiscoveredAddress = ipAddr.ToString();
                                         _ipv4AddressDiscovered = true;
@@ -559,7 +555,7 @@ namespace CyvoNex
 
                                 // Check for a good IPv6 addresses...
 
-                                if (((int)hr == hrSuccess) && (numCopied > 0))
+                                if ((hr == SDIERR.SDI_SUCCESS) && (numCopied > 0))
                                 {
                                     // Parse the space-delimited addresses...
 

@@ -708,7 +708,7 @@ namespace CyvoNex
 			}
 
 			// Workaround CAP
-			if(ResponseObj != null && (int)ResponseObj.ResponseCode == 904)
+			if(ResponseObj != null && ResponseObj.ResponseCode == DeviceResponse.ResponseCodeEnum.DeviceError)
 			{
 				// Update Connection State
 				_deviceConnected = false;
@@ -863,7 +863,7 @@ namespace CyvoNex
 							DeviceResponse Response;
 							Response = new DeviceResponse(HttpAction.ResponseData, HttpAction.Response.ResponseCode);
 
-							if ((int)Response.ResponseCode == 904)
+							if (Response.ResponseCode == DeviceResponse.ResponseCodeEnum.DeviceError)
 							{
 								ResponseObjects.Add (Response);
 
@@ -988,7 +988,7 @@ namespace CyvoNex
 			}
 
 			// Workaround CAP
-			if(ResponseObj != null && (int)ResponseObj.ResponseCode == 904)
+			if(ResponseObj != null && ResponseObj.ResponseCode == DeviceResponse.ResponseCodeEnum.DeviceError)
 			{
 				// Update Connection State
 				_deviceConnected = false;
@@ -1064,7 +1064,7 @@ namespace CyvoNex
 			}
 
 			// Workaround CAP
-			if(ResponseObj != null && (int)ResponseObj.ResponseCode == 904)
+			if(ResponseObj != null && ResponseObj.ResponseCode == DeviceResponse.ResponseCodeEnum.DeviceError)
 			{
 				// Update Connection State
 				_deviceConnected = false;
@@ -1143,7 +1143,7 @@ namespace CyvoNex
 
 			// Handle a 904 code
 			// Workaround CAP
-			if(ResponseObj != null && (int)ResponseObj.ResponseCode == 904)
+			if(ResponseObj != null && ResponseObj.ResponseCode == DeviceResponse.ResponseCodeEnum.DeviceError)
 			{
 				// Update Connection State
 				_deviceConnected = false;
