@@ -233,8 +233,7 @@ namespace CyvoNex
             {
                 appName = string.Empty;
             }
-            string tmp = Path.DirectorySeparatorChar + "MellaDor";
-            path.Append(tmp);
+            path.Append(Path.DirectorySeparatorChar + "MellaDor");
 
             if (Directory.Exists(path.ToString()) == false)
             {

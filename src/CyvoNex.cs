@@ -873,7 +873,7 @@ namespace CyvoNex
                         _deviceRWL.ReleaseWriterLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - DeviceDiscoveryTimer_Tick: Device writer lock timed out.", 3
                 );
@@ -927,7 +927,7 @@ namespace CyvoNex
                         _deviceRWL.ReleaseWriterLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - DeviceEventTimer_Tick: Device writer lock timed out.", 3
                 );
@@ -1208,9 +1208,7 @@ namespace CyvoNex
         /// </summary>
         private ClientInfo CreateClient(String ClientGUID, String ClientURL, ClientCallBackClass ccbc)
         {
-            ClientInfo client = null;
-            client = new ClientInfo(ClientGUID, ccbc, ClientURL);
-            return client;
+            return new ClientInfo(ClientGUID, ccbc, ClientURL);
         }
 
         /// <summary>
@@ -1363,7 +1361,7 @@ namespace CyvoNex
             if (this._channelName == null)
             {
                 this._channelName = "HPPortMonitorMaster";
-                String channelURI = "hpmon"; ;
+                String channelURI = "hpmon";
                 String objectURI = "Main.URI";
                 DebugOutput.WriteLine("Service: OpenUpRegistrationPipe - Activating Channel.", 3);
                 bool activated = this.ActivateChannel(this._channelName, channelURI, objectURI);
@@ -1556,7 +1554,6 @@ namespace CyvoNex
                         if (ListOfDevices == null || ListOfDevices.Count == 0)
                         {
                             DebugOutput.WriteLine("Service: Im_ReturnDeviceListEvent - Populating list with the following count of devices: " + this.SyncdDevices.Count.ToString(), 3);
-                            ListOfDevices = null;
                             ListOfDevices = new ArrayList();
 
                             foreach (IHPDevice device in this.SyncdDevices.Values)
@@ -1584,7 +1581,7 @@ namespace CyvoNex
                         _deviceRWL.ReleaseReaderLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - Im_ReturnDeviceListEvent: Device reader lock timed out.", 3
                 );
@@ -1617,7 +1614,7 @@ namespace CyvoNex
                         _clientRWL.ReleaseWriterLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - Im_ClientRegisterForConnectionChangeEventsEvent: Client writer lock timed out.", 3
                 );
@@ -1669,7 +1666,7 @@ namespace CyvoNex
                         _deviceRWL.ReleaseReaderLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - Im_DeviceCommunicationCallbackEvent: Device reader lock timed out.", 3
                 );
@@ -1716,7 +1713,7 @@ namespace CyvoNex
                         _clientRWL.ReleaseReaderLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - Registered_DeviceConnectionChangeEvent: Client reader lock timed out.", 3
                 );
@@ -1745,7 +1742,7 @@ namespace CyvoNex
                         _clientRWL.ReleaseWriterLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - Im_ClientUnregisterForConnectionChangeEventsEvent: Client writer lock timed out.", 3
                 );
@@ -1817,7 +1814,7 @@ namespace CyvoNex
                         _deviceRWL.ReleaseReaderLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - Im_ClientRegisterForEventsEvent: Device reader lock timed out.", 3
                 );
@@ -1854,7 +1851,7 @@ namespace CyvoNex
                         _deviceRWL.ReleaseReaderLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - Im_ClientUpdateEventsForDeviceEvent: Device reader lock timed out.", 3
                 );
@@ -1926,7 +1923,7 @@ namespace CyvoNex
                         _deviceRWL.ReleaseWriterLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - Im_ClientUnregisterForEventsEvent: Device writer lock timed out.", 3
                 );
@@ -1982,7 +1979,7 @@ namespace CyvoNex
                         _deviceRWL.ReleaseReaderLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - Im_HttpDeleteRequestEvent: Device reader lock timed out.", 3
                 );
@@ -2038,7 +2035,7 @@ namespace CyvoNex
                         _deviceRWL.ReleaseReaderLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - Im_HttpPostRequestEvent: Device reader lock timed out.", 3
                 );
@@ -2095,7 +2092,7 @@ namespace CyvoNex
                         _deviceRWL.ReleaseReaderLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - Im_HttpPutRequestEvent: Device reader lock timed out.", 3
                 );
@@ -2151,7 +2148,7 @@ namespace CyvoNex
                         _deviceRWL.ReleaseReaderLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - Im_HttpMultipleGetRequestsEvent: Device reader lock timed out.", 3
                 );
@@ -2208,7 +2205,7 @@ namespace CyvoNex
                         _deviceRWL.ReleaseReaderLock();
                 }
             }
-            catch (ApplicationException ex)
+            catch (ApplicationException)
             {
                 DebugOutput.WriteLine("Service - Im_HttpGetRequestEvent: Device reader lock timed out.", 3
                 );

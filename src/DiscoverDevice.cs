@@ -80,7 +80,6 @@ namespace CyvoNex
                 {
                     // Look up the WSD address...
 
-                    wsdIpAddr = string.Empty;
                     wsdIpAddr = GetWsdIpAddr(_theDevice.PrinterName);
 
                     // Are we able to locate the IP in the registry?

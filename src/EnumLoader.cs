@@ -99,8 +99,7 @@ namespace CyvoNex
                 try
                 {
                     XmlSerializer Serializer = new XmlSerializer(DynXmlType); // Generic XmlType here
-                    object BoundObj = Serializer.Deserialize(Data);
-                    return BoundObj;
+                    return Serializer.Deserialize(Data);
                 }
                 catch (Exception Exc)
                 {

@@ -93,8 +93,7 @@ namespace CyvoNex
 			{
 				DebugOutput.WriteLine("HPDevice: Constructor - Enum Data isn't null continue.", DebugOutput.DEBUG_MED_VERBOSE);
 				// create our randomized guid to represent the device
-				Guid tempGuid = Guid.NewGuid();
-				_guid = tempGuid.ToString();
+				_guid = Guid.NewGuid().ToString();
 				
 				// process the enumerated data and convert it to something the Service Communicator will understand
 				_transportStruct = ProcessRawEnumData(EnumData);
@@ -620,16 +619,13 @@ namespace CyvoNex
 				// Handle Emulation...
 				DebugOutput.WriteLine("HPDevice: GetRequest -- Getting request from File!",DebugOutput.DEBUG_MED_VERBOSE);
 
-				int index;
-
-				index = Request.RequestUri.LastIndexOf('/');
+				int index = Request.RequestUri.LastIndexOf('/');
 				index = index + 1;
 
 				int numOfCharacters = Request.RequestUri.Length - index;
 				string RequestFileName = Request.RequestUri.Substring(index, numOfCharacters);
 					
-				String RequestFileLocation;
-				RequestFileLocation = EmulationFolderLocation + "\\" + RequestFileName;
+				String RequestFileLocation = EmulationFolderLocation + "\\" + RequestFileName;
 
 				DebugOutput.WriteLine("HPDevice: GetRequest -- Request File is:{0}",DebugOutput.DEBUG_MED_VERBOSE, RequestFileLocation);
 
@@ -751,16 +747,13 @@ namespace CyvoNex
 						TimeOut = Request.TimeOut;
 					}
 					
-					int index;
-
-					index = Request.RequestUri.LastIndexOf('/');
+					int index = Request.RequestUri.LastIndexOf('/');
 					index = index + 1;
 
 					int numOfCharacters = Request.RequestUri.Length - index;
 					string RequestFileName = Request.RequestUri.Substring(index, numOfCharacters);
 					
-					String RequestFileLocation;
-					RequestFileLocation = EmulationFolderLocation + "\\" + RequestFileName;
+					String RequestFileLocation = EmulationFolderLocation + "\\" + RequestFileName;
 					DebugOutput.WriteLine("HPDevice: MultipleGetRequest -- Request File is:{0}",DebugOutput.DEBUG_MED_VERBOSE, RequestFileLocation);
 
 					//open file and get the data
@@ -802,9 +795,7 @@ namespace CyvoNex
 				{
 					DebugOutput.WriteLine("HPDevice: MultipleGetRequest - Exception connecting to device :: {0}", DebugOutput.DEBUG_MED_VERBOSE, e.Message);
 					// we've got no Response, return 904
-					DeviceResponse Response;
-					Response = Generate904Response();
-					ResponseObjects.Add (Response);
+					ResponseObjects.Add (Generate904Response());
 					// we passed up the chain, lets update the connection to non-connected
 					_deviceConnected = false;
 
@@ -820,11 +811,10 @@ namespace CyvoNex
 					HttpProxy HttpAction = new HttpProxy();
 					foreach (DeviceRequest Request in Requests)
 					{
-						string Request2;
-						Request2 = GenerateHttpGetRequest(Request);
-						DebugOutput.WriteLine("HPDevice: MultipleGetRequest - Get Request sent to the device :: {0}", HPDebug.DebugOutput.DEBUG_HIGH_VERBOSE_IO, Request2);
+						string HttpRequestText = GenerateHttpGetRequest(Request);
+						DebugOutput.WriteLine("HPDevice: MultipleGetRequest - Get Request sent to the device :: {0}", HPDebug.DebugOutput.DEBUG_HIGH_VERBOSE_IO, HttpRequestText);
 
-						HttpProxyReturnValue RV = HttpAction.DoRequest(LedmSocket, Request2 );
+						HttpProxyReturnValue RV = HttpAction.DoRequest(LedmSocket, HttpRequestText );
 
 						if (RV == HttpProxyReturnValue.RESULT_HTTP_NEED_TO_RECONNECT)
 						{
@@ -843,9 +833,7 @@ namespace CyvoNex
 								{
 									DebugOutput.WriteLine("HPDevice: MultipleGetRequest - Exception connecting to device :: {0}", DebugOutput.DEBUG_MED_VERBOSE, e.Message);
 									// we've got no Response, return 904
-									DeviceResponse Response;
-									Response = Generate904Response();
-									ResponseObjects.Add (Response);
+									ResponseObjects.Add (Generate904Response());
 									// we passed up the chain, lets update the connection to non-connected
 									_deviceConnected = false;
 
@@ -860,8 +848,7 @@ namespace CyvoNex
 
 						if ( RV == HttpProxyReturnValue.RESULT_SUCCESS || RV == HttpProxyReturnValue.RESULT_HTTP_NEED_TO_RECONNECT )
 						{
-							DeviceResponse Response;
-							Response = new DeviceResponse(HttpAction.ResponseData, HttpAction.Response.ResponseCode);
+							DeviceResponse Response = new DeviceResponse(HttpAction.ResponseData, HttpAction.Response.ResponseCode);
 
 							if (Response.ResponseCode == DeviceResponse.ResponseCodeEnum.DeviceError)
 							{
@@ -885,9 +872,7 @@ namespace CyvoNex
 							if ( RV == HttpProxyReturnValue.RESULT_NOT_ALL_DATA || RV == HttpProxyReturnValue.RESULT_SOCKET_ERROR )
 							{
 								// we've got no Response, return 904
-								DeviceResponse Response;
-								Response = Generate904Response();
-								ResponseObjects.Add (Response);
+								ResponseObjects.Add (Generate904Response());
 								
 								// we passed up the chain, lets update the connection to non-connected
 								_deviceConnected = false;
@@ -957,11 +942,10 @@ namespace CyvoNex
 				 */
 				HttpProxy HttpAction = new HttpProxy();
 
-				string Request2;
-				Request2 = GenerateHttpPostRequest(Request);
-				DebugOutput.WriteLine("HPDevice: PostRequest - Post Request sent to the device :: {0}", HPDebug.DebugOutput.DEBUG_HIGH_VERBOSE_IO, Request2);
+				string HttpRequestText = GenerateHttpPostRequest(Request);
+				DebugOutput.WriteLine("HPDevice: PostRequest - Post Request sent to the device :: {0}", HPDebug.DebugOutput.DEBUG_HIGH_VERBOSE_IO, HttpRequestText);
 
-				HttpProxyReturnValue RV = HttpAction.DoRequest(LedmSocket, Request2);
+				HttpProxyReturnValue RV = HttpAction.DoRequest(LedmSocket, HttpRequestText);
 
 				if ( RV == HttpProxyReturnValue.RESULT_SUCCESS)
 				{
@@ -1034,11 +1018,10 @@ namespace CyvoNex
 				 */
 				HttpProxy HttpAction = new HttpProxy();
 
-				string Request2;
-				Request2 = GenerateHttpPutRequest(Request);
-				DebugOutput.WriteLine("HPDevice: PutRequest - Put Request sent to the device :: {0}", HPDebug.DebugOutput.DEBUG_HIGH_VERBOSE_IO, Request2);
+				string HttpRequestText = GenerateHttpPutRequest(Request);
+				DebugOutput.WriteLine("HPDevice: PutRequest - Put Request sent to the device :: {0}", HPDebug.DebugOutput.DEBUG_HIGH_VERBOSE_IO, HttpRequestText);
 
-				HttpProxyReturnValue RV = HttpAction.DoRequest(LedmSocket, Request2);
+				HttpProxyReturnValue RV = HttpAction.DoRequest(LedmSocket, HttpRequestText);
 
 				if ( RV == HttpProxyReturnValue.RESULT_SUCCESS)
 				{
@@ -1110,11 +1093,10 @@ namespace CyvoNex
 				 */
 				HttpProxy HttpAction = new HttpProxy();
 
-				string Request2;
-				Request2 = GenerateHttpDeleteRequest(Request);
-				DebugOutput.WriteLine("HPDevice: DeleteRequest - Delete Request sent to the device :: {0}", HPDebug.DebugOutput.DEBUG_HIGH_VERBOSE_IO, Request2);
+				string HttpRequestText = GenerateHttpDeleteRequest(Request);
+				DebugOutput.WriteLine("HPDevice: DeleteRequest - Delete Request sent to the device :: {0}", HPDebug.DebugOutput.DEBUG_HIGH_VERBOSE_IO, HttpRequestText);
 
-				HttpProxyReturnValue RV = HttpAction.DoRequest(LedmSocket, Request2);
+				HttpProxyReturnValue RV = HttpAction.DoRequest(LedmSocket, HttpRequestText);
 
 				if ( RV == HttpProxyReturnValue.RESULT_SUCCESS)
 				{
@@ -1216,12 +1198,8 @@ namespace CyvoNex
 
 		protected DeviceResponse Generate904Response()
 		{
-			DeviceResponse ResponseObj = null;
-			
 			// we've got no Response, return 904
-			ResponseObj = new DeviceResponse(null, "904");
-			
-			return ResponseObj;
+			return new DeviceResponse(null, "904");
 		}
 		#endregion HTTP API Related Code		
 

@@ -440,8 +440,7 @@ namespace CyvoNex
                 tableReader.Normalization = true;
                 tableReader.XmlResolver = null;
                 HPDebug.DebugOutput.WriteLine("Service: ProcessLEDMEventTable - Just Before Deserialize.", 3);
-                object deserialObj = serializer.Deserialize(tableReader);
-                EventTable eventTable = (EventTable)deserialObj;
+                EventTable eventTable = (EventTable)serializer.Deserialize(tableReader);
                 if (eventTable.Event != null)
                 {
                     foreach (Event evt in eventTable.Event)

@@ -128,8 +128,7 @@ namespace CyvoNex
         {
             // create an interrupt event object
             // now we can wait on the object from different processes
-            IntPtr hEvent = (IntPtr.Zero);
-            hEvent = CreateEvent(
+            IntPtr hEvent = CreateEvent(
                 IntPtr.Zero,			// lpEventAttributes
                 false,					// bManualReset -- TRUE = manual, FALSE = auto
                 false,					// bInitialState -- TRUE = signaled, FALSE = nonsignaled
