@@ -618,7 +618,7 @@ namespace CyvoNex
 
             // Declare locals
             ArrayList ListOfPrinters = new ArrayList();
-            ArrayList ListOfDevices = new ArrayList();
+            ArrayList GuidsToRemove = new ArrayList();
 
             //Check for Null object convention and ok statement
             if (Printers != null)
@@ -689,12 +689,12 @@ namespace CyvoNex
                         IHPDevice dev = null;
                         if (currentModel != null)
                         {
-                            DeviceType device = CyvoNex.DeviceType.LEDM;
+                            DeviceType deviceType = CyvoNex.DeviceType.LEDM;
 
                             //Concert Inhers string to DeviceType Enum
                             try
                             {
-                                device = (DeviceType)Enum.Parse(typeof(DeviceType), currentModel.inherits, true);
+                                deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), currentModel.inherits, true);
                             }
                             catch (Exception e)
                             {
@@ -702,18 +702,18 @@ namespace CyvoNex
                             }
 
                             DebugOutput.WriteLine("", 3);
-                            DebugOutput.WriteLine("The current model type is {0} device", 3, device);
+                            DebugOutput.WriteLine("The current model type is {0} device", 3, deviceType);
 
-                            dev = CreateHPDevice(printer, device, _hostIPAddress, emulationPath);
+                            dev = CreateHPDevice(printer, deviceType, _hostIPAddress, emulationPath);
                         }
                         else if (legacyModel != null)
                         {
-                            DeviceType device = CyvoNex.DeviceType.PLSXML;
+                            DeviceType deviceType = CyvoNex.DeviceType.PLSXML;
 
                             //Concert Inhers string to DeviceType Enum
                             try
                             {
-                                device = (DeviceType)Enum.Parse(typeof(DeviceType), legacyModel.inherits, true);
+                                deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), legacyModel.inherits, true);
                             }
                             catch (Exception e)
                             {
@@ -721,9 +721,9 @@ namespace CyvoNex
                             }
 
                             DebugOutput.WriteLine("", 3);
-                            DebugOutput.WriteLine("The current model type is {0} device", 3, device);
+                            DebugOutput.WriteLine("The current model type is {0} device", 3, deviceType);
 
-                            dev = CreateHPDevice(printer, device, _hostIPAddress, emulationPath);
+                            dev = CreateHPDevice(printer, deviceType, _hostIPAddress, emulationPath);
                         }
 
                         if (dev != null) // By validating that this device is not null, we know for sure it is valid for service
@@ -750,22 +750,22 @@ namespace CyvoNex
                 }
 
                 // Enumerate through the device list to ensure that no devices has been removed.
-                foreach (IHPDevice tmpPrinter in SyncdDevices.Values)
+                foreach (IHPDevice trackedDevice in SyncdDevices.Values)
                 {
-                    Boolean is_in_tmp = false;
+                    Boolean isInPrinterList = false;
                     foreach (PRINTER_INFO printer in ListOfPrinters)
                     {
-                        if (tmpPrinter.InternalPrinterStruct.szPortName == printer.szPortName)
+                        if (trackedDevice.InternalPrinterStruct.szPortName == printer.szPortName)
                         {
-                            is_in_tmp = true;
+                            isInPrinterList = true;
                             break;
                         }
                     }
 
-                    if (!is_in_tmp)
+                    if (!isInPrinterList)
                     {
                         // this means the device was removed from the system, remove it from our tracking 
-                        ListOfDevices.Add(tmpPrinter.DeviceGUID);
+                        GuidsToRemove.Add(trackedDevice.DeviceGUID);
 
                         // Mark that something changed in the Enumeration of devices
                         returnValue |= PrinterEnumValues.PrinterEnumEventRemove;
@@ -785,7 +785,7 @@ namespace CyvoNex
                     foreach (IHPDevice device in SyncdDevices.Values)
                     {
                         // this means the device was removed from the system, remove it from our tracking
-                        ListOfDevices.Add(device.DeviceGUID);
+                        GuidsToRemove.Add(device.DeviceGUID);
                     }
                     // Mark that something changed in the Enumeration of devices
                     returnValue |= PrinterEnumValues.PrinterEnumEventRemove;
@@ -793,7 +793,7 @@ namespace CyvoNex
             }
 
             // Remove the printers from the list
-            foreach (string guid in ListOfDevices)
+            foreach (string guid in GuidsToRemove)
             {
                 RemovedGuids.Add(guid);
                 RemoveDeviceFromDeviceList(guid);
